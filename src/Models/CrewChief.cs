@@ -9,9 +9,9 @@ using System.Text.Json.Serialization;
 public enum CrewChiefChatterLevel
 {
     /// <summary>
-    /// Serialized through a custom converter, so renaming members may change the stored JSON.
+    /// Serialized through a custom converter, which still reads the older stored name Quiet.
     /// </summary>
-    Quiet,
+    Off,
     Normal,
     Chatty
 }

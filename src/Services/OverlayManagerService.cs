@@ -159,7 +159,7 @@ public sealed class OverlayManagerService : IDisposable
             return;
         }
 
-        if (e.State is TelemetryConnectionState.Disconnected or TelemetryConnectionState.Error)
+        if (e.State is TelemetryConnectionState.Waiting or TelemetryConnectionState.Error)
         {
             _telemetryLive = false;
             // Both flags are cleared so a later reconnect does not restore a HUD the driver never

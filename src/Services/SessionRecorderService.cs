@@ -50,7 +50,7 @@ public sealed class SessionRecorderService : IDisposable
     {
         lock (_gate)
         {
-            _connected = e.State is TelemetryConnectionState.Connected or TelemetryConnectionState.DemoData;
+            _connected = e.State is TelemetryConnectionState.Connected or TelemetryConnectionState.Live;
             if (_connected)
             {
                 // Reconnected quickly (map went stale, iRacing still alive).

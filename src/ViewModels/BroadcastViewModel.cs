@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using SelreFen.Models;
 using SelreFen.Services;
-using SelreFen.Themes;
 using SelreFen.Views;
 
 namespace SelreFen.ViewModels
@@ -291,7 +290,7 @@ namespace SelreFen.ViewModels
                 if (e.State != TelemetryConnectionState.Live)
                 {
                     Session = e.Message.ToUpperInvariant();
-                    if (e.State is TelemetryConnectionState.Idle or TelemetryConnectionState.Error) Flag = "WAITING";
+                    if (e.State is TelemetryConnectionState.Waiting or TelemetryConnectionState.Error) Flag = "WAITING";
                 }
             });
         }

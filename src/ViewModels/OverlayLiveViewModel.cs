@@ -260,7 +260,7 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
             // snapshot so the overlay stops presenting it as current truth. Runs
             // on the provider's receive thread, so the clear marshals onto the
             // UI dispatcher.
-            if (status.State is TelemetryConnectionState.Unavailable
+            if (status.State is TelemetryConnectionState.Waiting
                      or TelemetryConnectionState.Error)
             {
                 // Cleared before marshalling, so a live tick that runs in between finds no

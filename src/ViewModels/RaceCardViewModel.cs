@@ -1,6 +1,7 @@
 namespace SelreFen.ViewModels;
 
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows.Media.Imaging;
 using SelreFen.Models;
 using SelreFen.Services;

@@ -12,7 +12,7 @@ public sealed class RelayCommand : ICommand
     private readonly Action _execute;
     private readonly Func<bool>? _canExecute;
 
-    public RelayCommand(Action execute, Func<bool>? canExecute)
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
     {
         _execute = execute;
         _canExecute = canExecute;

@@ -5,21 +5,6 @@ using System.Collections.Generic;
 
 namespace SelreFen.ViewModels;
 
-/// <summary>
-/// Wraps a parameterless action; the command parameter is ignored, and CanExecute is re-queried
-/// only when Refresh is called.
-/// </summary>
-public sealed class RelayCommand : ICommand
-{
-    private readonly Action _execute;
-    private readonly Func<bool>? _canExecute;
-    public RelayCommand(Action execute, Func<bool>? canExecute = null) { _execute = execute; _canExecute = canExecute; }
-    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
-    public void Execute(object? parameter) => _execute();
-    public event EventHandler? CanExecuteChanged;
-    public void Refresh() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-}
-
 public sealed class SettingsViewModel : ViewModelBase
 {
     private readonly AppSettingsService _settings;
