@@ -193,9 +193,9 @@ public sealed class RaceCardViewModel : ViewModelBase
         try
         {
             if (announce) ShareStatus = "Checking your local iRacing / Trading Paints paint and iRacing 3D renderer…";
-            // Auto capture runs in background mode and stays silent. Only manual captures write to
-            // ShareStatus.
-            var (png, status) = await _carCapture.TryCaptureAsync(session, background: !announce);
+            // Auto capture stays silent and only takes a car with a synced local paint. Only manual
+            // captures write to ShareStatus.
+            var (png, status) = await _carCapture.TryCaptureAsync(session, requireSyncedPaint: !announce);
             if (png is null)
             {
                 CaptureStatus = status;
