@@ -71,5 +71,11 @@ public enum RaceEngineerCue
     PositionLoss,
     DamageDetected,
     DamageHeavy,
-    DamageRepairRequired
+    DamageRepairRequired,
+    RadioFuelShort,
+    RadioFuelLong,
+    RadioFuelLevel,
+    RadioDamageHeavy,
+    RadioDamageModerate,
+    RadioDamageLight
 }

@@ -47,9 +47,9 @@ public sealed class LiveRaceRadioService : IDisposable
         var devices = new List<RaceRadioInputDevice> { new(-1, "Automatic microphone (first available input)") };
         try
         {
-            for (var i = 0; i < WaveIn.DeviceCount; i++)
+            for (var i = 0; i < WaveInEvent.DeviceCount; i++)
             {
-                var capabilities = WaveIn.GetCapabilities(i);
+                var capabilities = WaveInEvent.GetCapabilities(i);
                 devices.Add(new RaceRadioInputDevice(i, capabilities.ProductName));
             }
         }
@@ -147,7 +147,7 @@ public sealed class LiveRaceRadioService : IDisposable
             try
             {
                 var selectedDevice = _settings.Current.CrewChiefRaceRadioInputDeviceNumber;
-                var deviceCount = WaveIn.DeviceCount;
+                var deviceCount = WaveInEvent.DeviceCount;
                 if (deviceCount <= 0)
                     throw new InvalidOperationException("No Windows recording devices are available.");
 
@@ -303,7 +303,7 @@ public sealed class LiveRaceRadioService : IDisposable
             {
                 try
                 {
-                    using var reader = new AudioFileReader(path);
+                    using var reader = new WaveFileReader(path);
                     using var output = new WaveOutEvent { DesiredLatency = 40 };
                     output.Init(reader);
                     output.Play();
@@ -332,7 +332,7 @@ public sealed class LiveRaceRadioService : IDisposable
             try
             {
                 var selectedDevice = _settings.Current.CrewChiefRaceRadioInputDeviceNumber;
-                var deviceCount = WaveIn.DeviceCount;
+                var deviceCount = WaveInEvent.DeviceCount;
                 if (deviceCount <= 0)
                     throw new InvalidOperationException("No Windows recording devices are available.");
 

@@ -51,6 +51,17 @@ public class RaceEngineerTests
     }
 
     [Fact]
+    public void VoiceIsUnavailableWithTheReasonLoggedWhereWindowsSpeechCannotBeHad()
+    {
+        using var voice = new RaceEngineerVoiceService(35, 85, true, CrewChiefVoiceProfile.Deep);
+
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(App.CrashLogPath) &&
+            File.ReadAllText(App.CrashLogPath).Contains("Race Engineer voice unavailable: PlatformNotSupportedException"), 5000));
+        Assert.False(voice.IsAvailable);
+        Assert.False(voice.TrySpeakExactCue(RaceEngineerCue.PaceBest, "Best lap update."));
+    }
+
+    [Fact]
     public async Task DriverDnaCoachesARunningLapAgainstStoredSessionsOfTheSameTrackAndCar()
     {
         var memory = await MemoryOf(
