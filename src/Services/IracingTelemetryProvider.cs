@@ -23,6 +23,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
     private const int VarHeaderSize = 144;
 
     private readonly AppSettingsService _appSettings;
+    private readonly string? _memoryMapPath;
     private Thread? _worker;
     private CancellationTokenSource? _cts;
     private MemoryMappedFile? _mmf;
@@ -116,9 +117,14 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         return string.IsNullOrWhiteSpace(number) ? $"Car {carIdx}" : $"Car #{number}";
     }
 
-    public IracingTelemetryProvider(AppSettingsService appSettings)
+    /// <summary>
+    /// With a memory-map path the block is read from that file in place of the simulator's named
+    /// map; the app passes none.
+    /// </summary>
+    public IracingTelemetryProvider(AppSettingsService appSettings, string? memoryMapPath = null)
     {
         _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+        _memoryMapPath = memoryMapPath;
     }
 
     public string Name => "iRacing";
@@ -252,9 +258,11 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
     {
         try
         {
-            // Read-only access. OpenExisting throws FileNotFoundException while the simulator has
-            // not created the mapping yet.
-            _mmf = MemoryMappedFile.OpenExisting(MemMapName, MemoryMappedFileRights.Read);
+            // Read-only access. OpenExisting (or the file's open) throws FileNotFoundException while
+            // the simulator has not created the mapping yet.
+            _mmf = _memoryMapPath is null
+                ? MemoryMappedFile.OpenExisting(MemMapName, MemoryMappedFileRights.Read)
+                : MemoryMappedFile.CreateFromFile(new FileStream(_memoryMapPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), null, 0, MemoryMappedFileAccess.Read, HandleInheritability.None, false);
             _view = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
             // All per-mapping caches are reset on open, so nothing from an earlier connection
             // leaks into the new one.
