@@ -384,4 +384,6 @@ namespace SelreFen.Views
     { public BlackBoxOverlayWindow() { OverlayKey="BlackBox"; Width=390; Height=380; MinWidth=320; MinHeight=250; Content=new AlviniaRaceHud(AlviniaOverlayModule.BlackBox); } }
     public sealed class CarDamageOverlayWindow : OverlayWindowBase
     { public CarDamageOverlayWindow() { OverlayKey="CarDamage"; Width=410; Height=325; MinWidth=345; MinHeight=259; Content=new AlviniaRaceHud(AlviniaOverlayModule.CarDamage); } }
+    public sealed class PitBoxOverlayWindow : OverlayWindowBase
+    { public PitBoxOverlayWindow() { OverlayKey="PitBox"; Width=270; Height=275; MinWidth=240; MinHeight=250; Content=new PitBoxPanel(); } }
 }
