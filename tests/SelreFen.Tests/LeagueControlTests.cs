@@ -1,3 +1,4 @@
+using IracingSim;
 using SelreFen.Services;
 using SelreFen.Stubs.IracingDataApi;
 using SelreFen.ViewModels;
@@ -23,6 +24,33 @@ public class LeagueControlTests
         Assert.Equal("1,\"Tom Baines\",\"48\",\"Baines Racing\",1,1,1,0,0,0,0,25,0", File.ReadAllLines(ExportedPath(vm))[1]);
         vm.ExportResultsCommand.Execute(null);
         Assert.Equal($"1,\"{DateTime.Today:yyyy-MM-dd}\",\"Round 1\",\"\",\"Ana Ruiz\",\"22\",0,2,0,0,\"\",20,0,6,14,\"Official\"", File.ReadAllLines(ExportedPath(vm))[2]);
+    }
+
+    [Fact]
+    public async Task LiveStandingsAreCapturedAsUnofficialResults()
+    {
+        using var sim = new IracingSimulator(Path.Combine(TestDataFolder.Home, "irsdk-league.bin"))
+        {
+            TrackDisplayName = "Lime Rock Park", PlayerCarIdx = 0, Position = 2, LapCompleted = 30, LapDistPct = 0.5
+        };
+        sim.Sessions.Add(new SimSession { SessionNum = 0, SessionType = "Race", SessionLaps = 30 });
+        sim.Drivers.Add(new SimDriver { CarIdx = 0, UserName = "Ana Ruiz", CarNumber = "22" });
+        sim.Drivers.Add(new SimDriver { CarIdx = 1, UserName = "Thomas B.", CarNumber = "48", Position = 1, LapCompleted = 30, LapDistPct = 0.6 });
+        sim.Drivers.Add(new SimDriver { CarIdx = 2, UserName = "Lee Park", CarNumber = "5", Position = 3, LapCompleted = 29, LapDistPct = 0.4 });
+        sim.Write();
+        using var provider = new IracingTelemetryProvider(new AppSettingsService(), sim.Path);
+        var vm = NewLeague(provider);
+        provider.Start();
+
+        await Until(() => { vm.CaptureLiveResultsCommand.Execute(null); return vm.Results.Count > 0; });
+
+        Assert.Equal(new[] { ("Thomas B.", "48", 1, 30, 25), ("Ana Ruiz", "22", 2, 30, 20), ("Lee Park", "5", 3, 29, 17) },
+            vm.Results.Select(x => (x.DriverName, x.CarNumber, x.FinishPosition, x.LapsCompleted, x.BasePoints)));
+        Assert.Equal(vm.Drivers.Single(x => x.CarNumber == "48").Id, vm.Results[0].DriverId);
+        Assert.Null(vm.Results[2].DriverId);
+        Assert.All(vm.Results, x => Assert.Equal("Unofficial", x.Status));
+        Assert.Equal(("Lime Rock Park", "Unofficial"), (vm.EventTrack, vm.EventStatus));
+        Assert.Empty(vm.Standings);
     }
 
     [Fact]
@@ -64,7 +92,7 @@ public class LeagueControlTests
     [Fact]
     public async Task IracingAccountIsConnectedAndALeagueImported()
     {
-        File.Delete(SecurityPolicy.DataPath("league-control.json"));
+        SecurityPolicy.SafeDeleteFile(SecurityPolicy.DataPath("league-control.json"));
         Assert.Equal("OAUTH CLIENT REQUIRED", new LeagueControlViewModel(new LeagueControlStorageService()).IracingConnectButtonText);
 
         using var server = new IracingDataApiServer();
@@ -108,10 +136,10 @@ public class LeagueControlTests
         }
     }
 
-    private static LeagueControlViewModel NewLeague()
+    private static LeagueControlViewModel NewLeague(ITelemetryProvider? telemetry = null)
     {
-        File.Delete(SecurityPolicy.DataPath("league-control.json"));
-        var vm = new LeagueControlViewModel(new LeagueControlStorageService()) { LeagueName = "Spring Cup" };
+        SecurityPolicy.SafeDeleteFile(SecurityPolicy.DataPath("league-control.json"));
+        var vm = new LeagueControlViewModel(new LeagueControlStorageService(), telemetry) { LeagueName = "Spring Cup" };
         vm.SaveLeagueCommand.Execute(null);
         foreach (var (name, number) in new[] { ("Tom Baines", "48"), ("Ana Ruiz", "22") })
         {
