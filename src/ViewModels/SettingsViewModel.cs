@@ -133,7 +133,7 @@ public sealed class SettingsViewModel : ViewModelBase
             var name = string.IsNullOrWhiteSpace(_settings.Current.RacerDisplayName) ? "Alvinia Tester" : _settings.Current.RacerDisplayName;
             var result = await _entitlements.ClaimEarlyAccessAsync(EarlyAccessCode, name);
             EarlyAccessStatus = result.Message;
-            if (result.Successful)
+            if (result.Success)
             {
                 // The code is cleared only on success, so a failed attempt keeps the input for
                 // correction.
@@ -158,7 +158,7 @@ public sealed class SettingsViewModel : ViewModelBase
                 ShopifyEmail,
                 _entitlements.DevelopmentMode ? "Alvinia Racer" : AccountName);
             ActivationStatus = result.Message;
-            if (result.Successful)
+            if (result.Success)
             {
                 // The email is kept after success; only the order ID is cleared.
                 ShopifyOrderId = "";

@@ -78,7 +78,7 @@ public sealed class SupportViewModel : ViewModelBase
         var result = await _updates.CheckAsync();
         UpdateStatus = result.Message;
         if (result.Success && result.UpdateAvailable && result.Manifest != null)
-            await _updates.CheckAndPromptAsync(Application.Current.MainWindow, manual: false);
+            await _updates.CheckAndPromptAsync(Application.Current.MainWindow, startupCheck: false);
     }
 
     /// <summary>
