@@ -15,9 +15,10 @@ namespace IracingSim;
 /// SubSessionId, PlayerCarIdx, Drivers, Sessions) and the per-tick values (Connected, SessionNum,
 /// SessionState, SessionFlags, SessionTimeRemain, Lap, LapCompleted, LapCurrentLapTime,
 /// LapLastLapTime, LapBestLapTime, LapDistPct, SpeedMetersPerSecond, Rpm, Gear, Throttle, Brake,
-/// FuelLiters, TireWear, Position, Incidents, OnPitRoad, IsOnTrack; other cars take theirs from
-/// their SimDriver); then call <see cref="Write"/> to publish them as the next tick. Write rewrites
-/// the session info, and advances its update counter, only when it changed.</para>
+/// FuelLiters, TireWear, Position, Incidents, OnPitRoad, IsOnTrack, Latitude, Longitude, YawNorth;
+/// other cars take theirs from their SimDriver); then call <see cref="Write"/> to publish them as
+/// the next tick. Write rewrites the session info, and advances its update counter, only when it
+/// changed.</para>
 /// <para>Dispose clears the connected flag, as the simulator does when it closes, and closes the
 /// file.</para>
 /// </summary>
@@ -67,6 +68,9 @@ public sealed class IracingSimulator : IDisposable
             new("PlayerCarMyIncidentCount", TypeInt, 1, _ => Incidents),
             new("OnPitRoad", TypeBool, 1, _ => OnPitRoad ? 1 : 0),
             new("IsOnTrack", TypeBool, 1, _ => IsOnTrack ? 1 : 0),
+            new("Lat", TypeDouble, 1, _ => Latitude),
+            new("Lon", TypeDouble, 1, _ => Longitude),
+            new("YawNorth", TypeFloat, 1, _ => YawNorth),
             new("CarIdxLapDistPct", TypeFloat, MaxCars, i => Car(i, LapDistPct, d => d.LapDistPct, -1)),
             new("CarIdxPosition", TypeInt, MaxCars, i => Car(i, Position, d => d.Position, 0)),
             new("CarIdxClassPosition", TypeInt, MaxCars, i => Car(i, Position, d => d.Position, 0)),
@@ -142,6 +146,11 @@ public sealed class IracingSimulator : IDisposable
     public int Incidents { get; set; }
     public bool OnPitRoad { get; set; }
     public bool IsOnTrack { get; set; } = true;
+    /// <summary>The player car's position in degrees.</summary>
+    public double Latitude { get; set; }
+    public double Longitude { get; set; }
+    /// <summary>The player car's heading from north in radians.</summary>
+    public double YawNorth { get; set; }
 
     /// <summary>
     /// Publishes the current values as the next tick: the session info first when it changed,
