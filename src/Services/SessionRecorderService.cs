@@ -125,7 +125,11 @@ public sealed class SessionRecorderService : IDisposable
                     && (_finalizedRaceSessionId <= 0 || s.SessionId <= 0 || s.SessionId == _finalizedRaceSessionId)
                     && (_finalizedRaceSubSessionId <= 0 || s.SubSessionId <= 0 || s.SubSessionId == _finalizedRaceSubSessionId)
                     && (_finalizedRaceSessionNum < 0 || s.SessionNum < 0 || s.SessionNum == _finalizedRaceSessionNum))
+                {
+                    // A session detached above by this same snapshot is still saved, off the gate.
+                    if (finalized is not null) _ = Task.Run(() => PersistSessionAsync(finalized));
                     return;
+                }
 
                 StartSessionUnsafe(s, incomingDriver);
             }

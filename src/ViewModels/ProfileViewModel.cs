@@ -95,8 +95,9 @@ public sealed class ProfileViewModel : ViewModelBase
         ChangePhotoCommand = new RelayCommand(ChangePhoto);
         RemovePhotoCommand = new RelayCommand(RemovePhoto);
         recorder.DriverIdentityChanged += OnDriverIdentityChanged;
-        // Every recorder session change recomputes all statistics from storage.
-        recorder.SessionsChanged += (_, _) => RefreshAsync();
+        // Every recorder session change recomputes all statistics from storage, on the UI thread
+        // because RecentSessions is bound to the view.
+        recorder.SessionsChanged += (_, _) => OnUi(() => RefreshAsync());
         _ = RefreshAsync();
     }
 
