@@ -14,9 +14,13 @@ public partial class App
 
     public static string CrashLogPath => SecurityPolicy.DataPath("Logs", "selrefen.log");
 
+    /// <summary>The Settings switch; while it is off nothing is written.</summary>
+    public static bool DiagnosticsEnabled { get; set; } = true;
+
     /// <summary>Never throws; when the log cannot be written the line is dropped.</summary>
     public static void WriteDiagnostic(string message)
     {
+        if (!DiagnosticsEnabled) return;
         try
         {
             var line = $"{DateTime.UtcNow:O} {SecurityPolicy.SanitizeForLog(message).ReplaceLineEndings(" ")}{Environment.NewLine}";

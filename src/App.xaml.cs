@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using SelreFen.Models;
 using SelreFen.Services;
 using SelreFen.ViewModels;
 using SelreFen.Views;
@@ -32,6 +33,8 @@ public partial class App : Application
         SecurityPolicy.EnsureDataRoot();
         UpdateService.CleanupUpdateArtifacts();
         _settings = new AppSettingsService();
+        DiagnosticsEnabled = _settings.Current.DiagnosticsEnabled;
+        _settings.SettingsChanged += (_, _) => DiagnosticsEnabled = _settings.Current.DiagnosticsEnabled;
         WriteDiagnostic("SelreFen starting.");
 
         if (_settings.Current.IracingPrivacyConsentVersion < IracingPrivacyConsentWindow.CurrentConsentVersion ||
@@ -57,6 +60,7 @@ public partial class App : Application
         var trackMapService = new TrackMapService(_telemetry);
         var trackMap = new TrackMapViewModel(_telemetry, trackMapService);
         _overlays = new OverlayManagerService(_telemetry, trackMap, trackMapService, _settings);
+        _telemetry.StatusChanged += OnTelemetryStatusChanged;
         var storage = new SessionStorageService();
         _recorder = new SessionRecorderService(_telemetry, storage);
         _discord = new DiscordIntegrationService();
@@ -79,8 +83,24 @@ public partial class App : Application
         await new UpdateService().CheckAndPromptAsync(window, startupCheck: true);
     }
 
+    /// <summary>
+    /// Shows the HUD when telemetry turns live and the settings ask for it, locked when they ask
+    /// for that too. The provider raises this from its own thread.
+    /// </summary>
+    private void OnTelemetryStatusChanged(object? sender, TelemetryStatusEventArgs e)
+    {
+        if (e.State != TelemetryConnectionState.Live || _settings is not { Current.AutoShowOverlays: true } settings) return;
+        Dispatcher.InvokeAsync(() =>
+        {
+            if (_overlays is null || _overlays.IsVisible) return;
+            _overlays.Show();
+            if (settings.Current.AutoLockOverlays) _overlays.SetEditMode(false);
+        });
+    }
+
     protected override void OnExit(ExitEventArgs e)
     {
+        if (_telemetry is not null) _telemetry.StatusChanged -= OnTelemetryStatusChanged;
         _main?.Dispose();
         _discordLive?.Dispose();
         _discordResults?.Dispose();

@@ -411,7 +411,7 @@ public sealed class ProfileViewModel : ViewModelBase
         var best = all.Where(x => x.BestLap > 0).Select(x => x.BestLap).DefaultIfEmpty(0).Min();
         BestLap = best <= 0
             ? "—"
-            : TimeSpan.FromSeconds(best)
+            : TimeSpan.FromMilliseconds(Math.Round(best * 1000))
                 .ToString(@"m\:ss\.fff");
         // Track names are grouped after removing the city and country suffixes, so one circuit
         // counts once; a tie goes to whichever group comes first, which follows newest-first

@@ -115,7 +115,7 @@ public sealed class SessionDetailViewModel : ViewModelBase
     private static string FormatLap(double seconds)
     {
         if (seconds <= 0) return "—";
-        var time = TimeSpan.FromSeconds(seconds);
+        var time = TimeSpan.FromMilliseconds(Math.Round(seconds * 1000));
         // The hour field only appears for an hour or more, e.g. 95.5 s gives 1:35.500 and 3725 s
         // gives 1:02:05.000.
         return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss\.fff") : time.ToString(@"m\:ss\.fff");
@@ -182,5 +182,5 @@ public sealed class LapDetailRow
     /// Unlike the session summary this has no hour field, so a lap of an hour or more drops its
     /// hours.
     /// </summary>
-    private static string Format(double seconds) => seconds <= 0 ? "—" : TimeSpan.FromSeconds(seconds).ToString(@"m\:ss\.fff");
+    private static string Format(double seconds) => seconds <= 0 ? "—" : TimeSpan.FromMilliseconds(Math.Round(seconds * 1000)).ToString(@"m\:ss\.fff");
 }

@@ -101,6 +101,15 @@ public class SessionTests
     }
 
     [Fact]
+    public void SessionDetailRoundsAFloatLapTimeToTheMillisecond()
+    {
+        var lap = (double)61.876f;
+        var detail = new SessionDetailViewModel(new SessionRecord { BestLap = lap, LapRecords = { new LapRecord { LapNumber = 1, LapTime = lap } } }, new AppSettings());
+
+        Assert.Equal(("1:01.876", "1:01.876"), (detail.BestLap, detail.Laps[0].LapTime));
+    }
+
+    [Fact]
     public async Task SessionDetailExportsTheStoredSessionAsJsonAndCsvInAZip()
     {
         var stored = await StoreAsync(RecordedRace("Export Test Ring", 61.0, 60.5));
