@@ -11,8 +11,9 @@ for (var i = 0; i < args.Length; i++)
         Console.Error.WriteLine($"\"{args[i]}\" is not of the form server/channel.");
         return 1;
     }
-    service.AddDestination($"guild-{i + 1}", args[i][..split], $"channel-{i + 1}", args[i][(split + 1)..]);
-    Console.WriteLine($"Share destination guild-{i + 1}: {args[i][..split]} #{args[i][(split + 1)..]}");
+    var (server, channel) = (args[i][..split], args[i][(split + 1)..]);
+    service.AddDestination($"guild-{i + 1}", server, $"channel-{i + 1}", channel);
+    Console.WriteLine($"Share destination guild-{i + 1}: {server} #{channel}");
 }
 Console.WriteLine($"Cloud service stand-in listening on {service.Address}");
 Console.WriteLine($"Set SELREFEN_CLOUD_SERVICE_URL={service.Address} for SelreFen. Press Ctrl+C to stop.");
