@@ -38,11 +38,7 @@ public sealed class DiscordLiveSessionService : IDisposable
 
     private void OnTelemetryStatusChanged(object? sender, TelemetryStatusEventArgs e)
     {
-        // Clears only when something was actually published, so repeated non-Live status changes
-        // send a single clear.
-        if (_disposed || e.State == TelemetryConnectionState.Live || !_sessionPublished) return;
-        // The flag is reset before the call, so a clear that fails is not sent again.
-        _sessionPublished = false;
+        if (_disposed || e.State == TelemetryConnectionState.Live) return;
         _ = ClearAsync();
     }
 
@@ -101,8 +97,16 @@ public sealed class DiscordLiveSessionService : IDisposable
     public async Task ClearAsync()
     {
         if (_disposed) return;
+        // Waits for a publish still in flight, so its update can never reach the cloud after the
+        // clear.
+        await _sendGate.WaitAsync();
         try
         {
+            // Clears only when something was actually published, so repeated non-Live status
+            // changes send a single clear. The flag is reset before the call, so a clear that
+            // fails is not sent again.
+            if (!_sessionPublished) return;
+            _sessionPublished = false;
             using var response = await _http.PostAsync($"/api/discord/session/clear?device_id={Uri.EscapeDataString(_discord.DeviceId)}", null);
             if (!response.IsSuccessStatusCode)
             {
@@ -113,6 +117,7 @@ public sealed class DiscordLiveSessionService : IDisposable
         {
             App.WriteDiagnostic("Discord live session clear failed: " + ex.Message);
         }
+        finally { _sendGate.Release(); }
     }
 
     public void Dispose()

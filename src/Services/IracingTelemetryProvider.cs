@@ -146,6 +146,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                 return;
             }
 
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             // The lambda reads _cts at the time it runs, so Start must assign it before the thread
             // starts.
@@ -810,8 +811,9 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
             return new List<RelativeCarSnapshot>();
         }
 
+        // A negative fraction means the player's car is in the garage or not yet in the world.
         double player = laps[_playerCarIdx];
-        if (double.IsNaN(player))
+        if (double.IsNaN(player) || player < 0)
         {
             return new List<RelativeCarSnapshot>();
         }
@@ -1212,6 +1214,10 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                 continue;
             }
 
+            // The class position is zero-based too; a row without one takes the overall position.
+            Match classMatch = Regex.Match(item, @"(?m)^\s*ClassPosition:\s*(\d+)\s*$");
+            int classZeroBase = classMatch.Success && int.TryParse(classMatch.Groups[1].Value, out int parsedClass) ? parsedClass : zeroBase;
+
             double bestLap = ReadSeconds(item, "FastestTime");
             double lastLap = ReadSeconds(item, "LastTime");
             standings.Add(new RelativeCarSnapshot
@@ -1220,7 +1226,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                 DriverName = string.IsNullOrWhiteSpace(driver.Name) ? AnonymousDriverName(carIdx, driver.Number) : driver.Name.Trim(),
                 CarNumber = driver.Number ?? string.Empty,
                 Position = zeroBase + 1,
-                ClassPosition = zeroBase + 1,
+                ClassPosition = classZeroBase + 1,
                 ClassId = driver.ClassId,
                 ClassName = driver.ClassName ?? string.Empty,
                 BestLapTime = bestLap,

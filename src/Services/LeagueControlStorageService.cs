@@ -10,6 +10,7 @@ public sealed class LeagueControlStorageService
 {
     private readonly string _path;
     private readonly JsonSerializerOptions _json = new() { WriteIndented = true };
+    private bool _unreadable;
     public LeagueControlStorageService()
     {
         SecurityPolicy.EnsureDataRoot();
@@ -26,7 +27,9 @@ public sealed class LeagueControlStorageService
         }
         catch
         {
+            // The unreadable file is kept: Save refuses to replace it with this empty data.
             data=new LeagueControlData();
+            _unreadable=true;
         }
         EnsureDefaults(data);
         return data;
@@ -35,6 +38,7 @@ public sealed class LeagueControlStorageService
     {
         try
         {
+            if(_unreadable&&File.Exists(_path)) throw new IOException("The saved league data could not be read, so it is not overwritten.");
             // Defaults run first so the trimming below never meets a null list.
             EnsureDefaults(data);
             data.Profiles=data.Profiles.Take(50).ToList();
@@ -53,7 +57,7 @@ public sealed class LeagueControlStorageService
                     incident.RulingHistory=incident.RulingHistory.TakeLast(100).ToList();
             }
             SecurityPolicy.AtomicWriteText(_path,JsonSerializer.Serialize(data,_json));
-        }catch{}
+        }catch(Exception ex){App.WriteDiagnostic("League Control save failed: "+ex.Message);throw;}
     }
     public string ExportIncidentCsv(LeagueProfile profile)
     {

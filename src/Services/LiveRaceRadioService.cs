@@ -76,6 +76,8 @@ public sealed class LiveRaceRadioService : IDisposable
 
         StopRecognition();
         Status = "MIC • ARMED • HOLD " + _settings.Current.CrewChiefRaceRadioPushToTalkKey;
+        // A radio armed in open-mic mode has no polling timer yet.
+        _pttTimer ??= new System.Threading.Timer(PollPtt, null, 0, 40);
         StatusChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -93,7 +95,7 @@ public sealed class LiveRaceRadioService : IDisposable
 
         Status = "MIC • ARMED • HOLD " + _settings.Current.CrewChiefRaceRadioPushToTalkKey;
         // Polls the binding every 40 ms, starting immediately. The timer is created only in
-        // push-to-talk mode.
+        // push-to-talk mode, here or when ApplySettings switches to it.
         _pttTimer = new System.Threading.Timer(PollPtt, null, 0, 40);
         StatusChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -399,18 +401,22 @@ public sealed class LiveRaceRadioService : IDisposable
             return;
         var chunk = new byte[e.BytesRecorded];
         Buffer.BlockCopy(e.Buffer, 0, chunk, 0, e.BytesRecorded);
-        // PTT mode dumps raw PCM into a single buffer and recognizes once on release.
-        if (_pttCapturing && _pttBuffer != null)
+        // PTT mode dumps raw PCM into a single buffer and recognizes once on release. The lock
+        // keeps a release or stop from disposing the buffer or stream while a chunk is written.
+        lock (_audioGate)
         {
-            _pttBuffer.Write(chunk, 0, chunk.Length);
-        }
-        else if (_audioStream != null)
-        {
-            _audioStream.WriteChunk(chunk);
-        }
-        else
-        {
-            return;
+            if (_pttCapturing && _pttBuffer != null)
+            {
+                _pttBuffer.Write(chunk, 0, chunk.Length);
+            }
+            else if (_audioStream != null)
+            {
+                _audioStream.WriteChunk(chunk);
+            }
+            else
+            {
+                return;
+            }
         }
 
         double peak = 0;
@@ -547,7 +553,7 @@ public sealed class LiveRaceRadioService : IDisposable
 
     /// <summary>
     /// Each matching phrase group adds points to an intent, and the highest total wins. For
-    /// example, "how much fuel to finish" scores FuelLevel 5 and FuelToFinish 8, so the result is
+    /// example, "how much fuel to finish" scores FuelLevel 5 and FuelToFinish 10, so the result is
     /// FuelToFinish.
     /// </summary>
     public static RaceRadioCommand Classify(string transcript, float confidence = 1f)
@@ -566,7 +572,7 @@ public sealed class LiveRaceRadioService : IDisposable
 
         var mentionsFuel = Any(text, "fuel", "gas", "petrol");
         if (mentionsFuel) Score(RaceRadioIntent.FuelLevel, 5);
-        if (mentionsFuel && Any(text, "finish", "end", "make it", "good to go", "enough")) Score(RaceRadioIntent.FuelToFinish, 8);
+        if (mentionsFuel && Any(text, "finish", "end", "make it", "good to go", "enough")) Score(RaceRadioIntent.FuelToFinish, 10);
         if (mentionsFuel && Any(text, "burn", "per lap", "usage", "using")) Score(RaceRadioIntent.FuelBurn, 9);
 
         if (Any(text, "best lap", "best time", "fastest lap", "fastest time", "personal best", "pb")) Score(RaceRadioIntent.BestLap, 10);

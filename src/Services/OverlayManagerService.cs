@@ -51,8 +51,7 @@ public sealed class OverlayManagerService : IDisposable
         _vr.StatusChanged += (_, _) => StateChanged?.Invoke(this, EventArgs.Empty);
 
         // The migration blocks run in order and each bumps LayoutVersion, so a file below 15 ends
-        // at 16 here and then passes through the <17 block; the <18 block is reached only by files
-        // the <17 block skips.
+        // at 16 here and then passes through the <17 and <18 blocks.
         if (Settings.LayoutVersion < 15)
         {
             // Keep the user's race-info choice, but drop saved placements and reset
@@ -87,9 +86,7 @@ public sealed class OverlayManagerService : IDisposable
                 trackMapPlacement.Width = 226;
                 trackMapPlacement.Height = 192;
             }
-            // Jumps straight to 18, so the <18 block below never runs for a file that entered here
-            // at 16 or 17, and Scale is left unconverted for those files.
-            Settings.LayoutVersion = 18;
+            Settings.LayoutVersion = 17;
             _store.Save(Settings);
         }
 
@@ -195,10 +192,15 @@ public sealed class OverlayManagerService : IDisposable
         _lastSubSessionId = snapshot.SubSessionId;
 
         // Edit mode keeps the panels shown even out of the car so they can still be arranged.
-        if (_telemetryLive && !EditMode)
+        // Snapshots may arrive off the UI thread, so the windows are hidden or shown through the
+        // dispatcher.
+        var dispatcher = Application.Current?.Dispatcher;
+        if (_telemetryLive && !EditMode && dispatcher is not null)
         {
-            if (!snapshot.IsOnTrack) SuppressForOutOfCar();
-            else RestoreAfterOutOfCar();
+            bool onTrack = snapshot.IsOnTrack;
+            void ApplyOutOfCar() { if (!onTrack) SuppressForOutOfCar(); else RestoreAfterOutOfCar(); }
+            if (dispatcher.CheckAccess()) ApplyOutOfCar();
+            else dispatcher.BeginInvoke((Action)ApplyOutOfCar);
         }
 
         if (sessionChanged) ReassertTopmostForSessionTransition();

@@ -43,6 +43,11 @@ public sealed class SessionStorageService
         {
             return (await LoadCoreAsync()).ToList();
         }
+        catch (IOException) when (!_cacheInitialized)
+        {
+            // Readers see no sessions while the stored files cannot be read; writers get the error.
+            return [];
+        }
         finally
         {
             _ioGate.Release();
@@ -228,6 +233,11 @@ public sealed class SessionStorageService
             App.WriteDiagnostic($"Session storage read failed; retaining {_lastKnownGood.Count} last-known-good session(s) in memory.");
             return _lastKnownGood;
         }
+
+        // Files that are there but could not be read are not an empty store: nothing is cached, and
+        // the save that called this fails rather than overwrite them with nothing.
+        if (File.Exists(_filePath) || File.Exists(_backupPath))
+            throw new IOException("Stored sessions could not be read, so they are left untouched.");
 
         _cacheInitialized = true;
         _lastKnownGood = [];

@@ -22,9 +22,9 @@ public static class SessionTypeClassifier
             value.Contains("lone"))
             return false;
 
-        // Race must be a whole word at the start or after a space, so labels like "Feature Race"
-        // and "race 2" match but "Racetrack" does not.
-        return value == "race" || value.Contains(" race") || value.StartsWith("race ");
+        // Race must be a whole word at the start or after a space, or the run-together
+        // "RaceFeature", so labels like "Feature Race" and "race 2" match but "Racetrack" does not.
+        return value == "race" || value.Contains(" race") || value.StartsWith("race ") || value.StartsWith("racefeature");
     }
 
     public static string Bucket(string? sessionType)

@@ -134,7 +134,7 @@ public sealed class UpdateService
                 Message = available ? $"PRT v{manifest.Version} is available." : $"PRT v{CurrentVersion} is up to date."
             };
         }
-        catch (OperationCanceledException) { return new UpdateCheckResult { Success = false, Message = "Update check canceled." }; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return new UpdateCheckResult { Success = false, Message = "Update check canceled." }; }
         catch (Exception exception)
         {
             App.WriteDiagnostic($"Update check failed: {exception.Message}");
@@ -267,6 +267,7 @@ public sealed class UpdateService
             string resultPathForBatch = resultPath.Replace("\"", "\"\"");
             string script = $"""
                 @echo off
+                chcp 65001 >nul
                 setlocal EnableExtensions
                 set "PRT_PID={parentProcessId}"
                 set "INSTALLER={installerPathForBatch}"
@@ -321,6 +322,8 @@ public sealed class UpdateService
                 del /f /q "%~f0" >nul 2>&1
                 exit /b 0
                 """;
+            // Written as UTF-8 without a byte-order mark; the script's chcp 65001 makes cmd read the
+            // paths in it as UTF-8 rather than in the OEM code page.
             await File.WriteAllTextAsync(helperPath, script, token);
             App.WriteDiagnostic($"Verified PRT update installer v{manifest.Version}; launching post-exit update helper.");
             // /s with the doubled quotes makes cmd keep the quoted helper path intact when it

@@ -263,7 +263,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         league.Notes = LeagueNotes.Trim();
         _data.ActiveLeagueId = league.Id;
 
-        _store.Save(_data);
+        if (!SaveData()) return;
         ReloadLeagues(league.Id);
         StatusText = $"Saved {league.DisplayName}.";
     }
@@ -325,7 +325,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         };
 
         SelectedLeague.Drivers.Add(driver);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadLeague(SelectedLeague);
         DriverName = DriverNumber = DriverTeam = DriverNotes = string.Empty;
         StatusText = $"Added {driver.Name} to the roster.";
@@ -338,7 +338,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         // Results that reference this driver's id are kept. In standings they then fall back to
         // name matching against the remaining roster.
         SelectedLeague.Drivers.RemoveAll(x => x.Id == SelectedDriver.Id);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadLeague(SelectedLeague);
         StatusText = $"Removed {name} from the roster.";
     }
@@ -351,7 +351,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         var nextRound = SelectedLeague.Events.Count == 0 ? 1 : SelectedLeague.Events.Max(x => x.RoundNumber) + 1;
         var ev = new LeagueEvent { RoundNumber = nextRound, EventName = $"Round {nextRound}", EventDateLocal = DateTime.Today, Status = "Scheduled" };
         SelectedLeague.Events.Add(ev);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadLeague(SelectedLeague);
         SelectedEvent = Events.FirstOrDefault(x => x.Id == ev.Id);
         StatusText = $"Created Round {nextRound}.";
@@ -406,7 +406,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         // standings.
         SelectedEvent.Status = EventStatuses.Contains(EventStatus) ? EventStatus : "Scheduled";
         SelectedEvent.Notes = EventNotes.Trim();
-        _store.Save(_data);
+        if (!SaveData()) return;
         RebuildStandings();
         Raise(nameof(EventCountText));
         StatusText = $"Saved {SelectedEvent.DisplayName}.";
@@ -421,7 +421,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         // Incidents linked to the event are deleted with it. Incidents logged with no event
         // selected have a null EventId and survive.
         SelectedLeague.Incidents.RemoveAll(x => x.EventId == eventId);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadLeague(SelectedLeague);
         StatusText = $"Deleted {name} and its linked incident records.";
     }
@@ -469,7 +469,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             (roster is not null && x.DriverId == roster.Id) ||
             string.Equals(x.DriverName, result.DriverName, StringComparison.OrdinalIgnoreCase));
         SelectedEvent.Results.Add(result);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadEvent(SelectedEvent);
         RebuildStandings();
         ResultDriver = ResultNumber = ResultStartText = ResultFinishText = ResultLapsText = ResultIncidentsText = string.Empty;
@@ -482,7 +482,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         if (SelectedEvent is null || SelectedResult is null) return;
         var name = SelectedResult.DriverName;
         SelectedEvent.Results.RemoveAll(x => x.Id == SelectedResult.Id);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadEvent(SelectedEvent);
         RebuildStandings();
         StatusText = $"Removed result for {name}.";
@@ -529,7 +529,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             result.Status = "Unofficial";
             ApplyPoints(result, SelectedEvent);
         }
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadEvent(SelectedEvent);
         RebuildStandings();
         StatusText = $"Captured {SelectedEvent.Results.Count} live iRacing standings rows as UNOFFICIAL results.";
@@ -547,7 +547,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             result.Status = "Official";
             ApplyPoints(result, SelectedEvent);
         }
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadEvent(SelectedEvent);
         RebuildStandings();
         StatusText = SelectedEvent.DisplayName + " marked OFFICIAL and championship standings recalculated.";
@@ -658,7 +658,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             Status = "Pending"
         };
         SelectedLeague.Incidents.Add(incident);
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadLeague(SelectedLeague);
         // Selecting the new incident loads its empty ruling form through the setter.
         SelectedIncident = Incidents.FirstOrDefault(x => x.Id == incident.Id);
@@ -728,7 +728,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             Steward = steward
         });
 
-        _store.Save(_data);
+        if (!SaveData()) return;
         LoadRuling(SelectedIncident);
         StatusText = $"Ruling saved. Revision {SelectedIncident.RulingHistory.Count}.";
     }
@@ -794,7 +794,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
             {
                 _data.ActiveLeagueId = value.Id;
                 LoadLeague(value);
-                _store.Save(_data);
+                SaveData();
             }
             else
             {
@@ -866,6 +866,13 @@ public sealed class LeagueControlViewModel : ViewModelBase
     public string ResultIncidentsText { get => _resultIncidentsText; set => Set(ref _resultIncidentsText, value); }
     public string ResultPenaltyText { get => _resultPenaltyText; set => Set(ref _resultPenaltyText, value); }
     public string StatusText { get => _statusText; private set => Set(ref _statusText, value); }
+
+    /// <summary>Writes the league file; a failure is shown in place of the caller's success message.</summary>
+    private bool SaveData()
+    {
+        try { _store.Save(_data); return true; }
+        catch (Exception ex) { StatusText = "League data could not be saved: " + ex.Message; return false; }
+    }
 
     public string DriverCountText => $"{Drivers.Count} DRIVERS";
     public string IncidentCountText => $"{Incidents.Count} INCIDENTS";

@@ -16,7 +16,7 @@ namespace IracingSim;
 /// SessionState, SessionFlags, SessionTimeRemain, Lap, LapCompleted, LapCurrentLapTime,
 /// LapLastLapTime, LapBestLapTime, LapDistPct, SpeedMetersPerSecond, Rpm, Gear, Throttle, Brake,
 /// FuelLiters, TireWear, Position, Incidents, OnPitRoad, IsOnTrack, Latitude, Longitude, YawNorth;
-/// other cars take theirs from their SimDriver); then call <see cref="Write"/> to publish them as
+/// other cars take theirs from their SimDriver, as does the qualifying result); then call <see cref="Write"/> to publish them as
 /// the next tick. Write rewrites the session info, and advances its update counter, only when it
 /// changed.</para>
 /// <para>Dispose clears the connected flag, as the simulator does when it closes, and closes the
@@ -268,6 +268,18 @@ public sealed class IracingSimulator : IDisposable
             Line($"   IRating: {driver.IRating}");
         }
 
+        if (Drivers.Any(d => d.QualifyPosition > 0))
+        {
+            Line("QualifyResultsInfo:");
+            Line(" Results:");
+            foreach (SimDriver driver in Drivers.Where(d => d.QualifyPosition > 0).OrderBy(d => d.QualifyPosition))
+            {
+                Line($" - Position: {driver.QualifyPosition - 1}");
+                Line($"   ClassPosition: {driver.QualifyClassPosition - 1}");
+                Line($"   CarIdx: {driver.CarIdx}");
+            }
+        }
+
         Line("...");
         return yaml.ToString();
     }
@@ -314,6 +326,9 @@ public sealed class SimDriver
     public int Position { get; set; }
     public int LapCompleted { get; set; }
     public bool OnPitRoad { get; set; }
+    /// <summary>Overall and class qualifying result, from 1; 0 leaves the car out of the results.</summary>
+    public int QualifyPosition { get; set; }
+    public int QualifyClassPosition { get; set; }
 }
 
 /// <summary>One session of the event (practice, qualifying, race), found by SessionNum.</summary>

@@ -90,6 +90,27 @@ public class LeagueControlTests
     }
 
     [Fact]
+    public void LeagueDataThatCannotBeReadOrWrittenIsNeitherOverwrittenNorReportedSaved()
+    {
+        var file = SecurityPolicy.DataPath("league-control.json");
+        File.WriteAllText(file, "{\"Profiles\": [");
+        var unread = new LeagueControlViewModel(new LeagueControlStorageService()) { LeagueName = "Spring Cup" };
+        unread.SaveLeagueCommand.Execute(null);
+        Assert.StartsWith("League data could not be saved:", unread.StatusText);
+        Assert.Equal("{\"Profiles\": [", File.ReadAllText(file));
+
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        try
+        {
+            var unwritable = new LeagueControlViewModel(new LeagueControlStorageService()) { LeagueName = "Spring Cup" };
+            unwritable.SaveLeagueCommand.Execute(null);
+            Assert.StartsWith("League data could not be saved:", unwritable.StatusText);
+        }
+        finally { Directory.Delete(file, true); }
+    }
+
+    [Fact]
     public async Task IracingAccountIsConnectedAndALeagueImported()
     {
         SecurityPolicy.SafeDeleteFile(SecurityPolicy.DataPath("league-control.json"));

@@ -115,12 +115,16 @@ public class RaceCardTests : IDisposable
         Assert.Equal(3, session.GetProperty("position").GetInt32());
         Assert.Equal(151.5, session.GetProperty("speed_mph").GetDouble());
 
-        // The clear goes out once the update's answer is in, so leaving Live is signalled until it has.
-        await Eventually(() =>
-        {
-            telemetry.Status(TelemetryConnectionState.Waiting);
-            return cloud.LiveSession(discord.DeviceId) is null;
-        });
+        telemetry.Status(TelemetryConnectionState.Waiting);
+        await Eventually(() => cloud.LiveSession(discord.DeviceId) is null);
+
+        // Leaving Live while an update is still on its way clears the session after the update.
+        using var nextTelemetry = new TestTelemetry();
+        using var next = new DiscordLiveSessionService(nextTelemetry, discord, settings);
+        nextTelemetry.Send(new TelemetrySnapshot { TrackName = "Monza" });
+        nextTelemetry.Status(TelemetryConnectionState.Waiting);
+        await Task.Delay(1000);
+        Assert.Null(cloud.LiveSession(discord.DeviceId));
     }
 
     [Fact]

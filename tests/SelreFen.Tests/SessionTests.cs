@@ -86,12 +86,33 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task StoredSessionsThatCannotBeReadAreNotOverwrittenByTheNextSave()
+    {
+        string[] files = [SecurityPolicy.DataPath("sessions.json"), SecurityPolicy.DataPath("sessions.backup.json")];
+        var kept = files.Select(x => File.Exists(x) ? File.ReadAllText(x) : null).ToArray();
+        try
+        {
+            foreach (var file in files) File.WriteAllText(file, "[{\"Track\": ");
+            var storage = new SessionStorageService();
+
+            Assert.Empty(await storage.LoadAsync());
+            await Assert.ThrowsAsync<IOException>(() => storage.UpsertAsync(new SessionRecord { Track = "Unread Test Ring" }));
+            Assert.All(files, file => Assert.Equal("[{\"Track\": ", File.ReadAllText(file)));
+        }
+        finally
+        {
+            for (int i = 0; i < files.Length; i++)
+                if (kept[i] is null) File.Delete(files[i]); else File.WriteAllText(files[i], kept[i]);
+        }
+    }
+
+    [Fact]
     public void TheLogbookFilterSortsSessionTypesIntoItsBuckets()
     {
-        string[] types = ["Race", "Heat 2 Race", "Lone Qualify", "Open Qualify", "Practice", "Warmup", "Offline Testing", "Time Trial", "iRacing Session", "Racetrack Day"];
+        string[] types = ["Race", "RaceFeature", "Heat 2 Race", "Lone Qualify", "Open Qualify", "Practice", "Warmup", "Offline Testing", "Time Trial", "iRacing Session", "Racetrack Day"];
         IEnumerable<string> Filtered(string filter) => types.Where(x => SessionTypeClassifier.Matches(x, filter));
 
-        Assert.Equal(["Race", "Heat 2 Race"], Filtered("race"));
+        Assert.Equal(["Race", "RaceFeature", "Heat 2 Race"], Filtered("race"));
         Assert.Equal(["Lone Qualify", "Open Qualify"], Filtered("QUALIFYING"));
         Assert.Equal(["Practice", "Warmup"], Filtered("PRACTICE"));
         Assert.Equal(["Offline Testing"], Filtered("TEST"));

@@ -54,4 +54,23 @@ public class TelemetryTests
         Assert.Equal(111.85, f.SpeedMph, 2);
         Assert.Equal(0.25, f.LapDistPct, 3);
     }
+
+    [Fact]
+    public async Task QualifyingStandingsKeepEachCarsClassPosition()
+    {
+        using var sim = new IracingSimulator(Path.Combine(TestDataFolder.Home, "irsdk-qualify.bin")) { TrackDisplayName = "Stand-in Raceway", PlayerCarIdx = 0 };
+        sim.Sessions.Add(new SimSession { SessionNum = 0, SessionType = "Open Qualify" });
+        sim.Drivers.Add(new SimDriver { CarIdx = 0, UserName = "Pat Player", CarClassId = 2, QualifyPosition = 1, QualifyClassPosition = 1 });
+        sim.Drivers.Add(new SimDriver { CarIdx = 1, UserName = "Rita Rival", CarClassId = 1, QualifyPosition = 2, QualifyClassPosition = 1 });
+        sim.Drivers.Add(new SimDriver { CarIdx = 2, UserName = "Lee Park", CarClassId = 2, QualifyPosition = 3, QualifyClassPosition = 2 });
+        sim.Write();
+
+        using var provider = new IracingTelemetryProvider(new AppSettingsService(), sim.Path);
+        var snapshot = new TaskCompletionSource<TelemetrySnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        provider.SnapshotReceived += (_, s) => snapshot.TrySetResult(s);
+        provider.Start();
+        var s = await snapshot.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal([("Pat Player", 1, 1), ("Rita Rival", 2, 1), ("Lee Park", 3, 2)], s.StandingsCars.Select(c => (c.DriverName, c.Position, c.ClassPosition)));
+    }
 }
