@@ -181,7 +181,8 @@ public sealed class LeagueControlViewModel : ViewModelBase
                 else { ev.TrackName = s.TrackName; ev.EventDateLocal = s.EventDateLocal; if (!string.Equals(ev.Status, "Official", StringComparison.OrdinalIgnoreCase)) ev.Status = s.Status; }
             }
             // Saves before reloading so that ReloadLeagues can select the imported league by id.
-            _data.ActiveLeagueId = league.Id; _store.Save(_data); ReloadLeagues(league.Id);
+            // The selection is cleared first so that re-importing the selected league reloads it.
+            _data.ActiveLeagueId = league.Id; _store.Save(_data); _selectedLeague = null; ReloadLeagues(league.Id);
             IracingStatusText = $"Synced {import.Members.Count} roster members and {import.Sessions.Count} scheduled sessions from iRacing.";
         }
         catch (Exception ex) { IracingStatusText = "iRacing import failed: " + ex.Message; }

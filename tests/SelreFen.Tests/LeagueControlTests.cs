@@ -127,6 +127,13 @@ public class LeagueControlTests
             Assert.Equal("Thursday Night Thunder — 2025 Season 2", vm.SelectedLeague!.DisplayName);
             Assert.Equal(new[] { "22", "48", "7" }, vm.Drivers.Select(x => x.CarNumber));
             Assert.Equal(new[] { "R1 · Round 1 - Lime Rock", "R2 · Round 2 - Watkins Glen" }, vm.Events.Select(x => x.DisplayName));
+
+            // Re-importing the selected league shows the roster as it now stands.
+            vm.SelectedDriver = vm.Drivers.Single(x => x.CarNumber == "48");
+            vm.RemoveDriverCommand.Execute(null);
+            vm.ImportIracingLeagueCommand.Execute(null);
+            await Until(() => !vm.IracingBusy);
+            Assert.Equal(new[] { "22", "48", "7" }, vm.Drivers.Select(x => x.CarNumber));
         }
         finally
         {
