@@ -318,8 +318,8 @@ namespace SelreFen.ViewModels
             var posText = s.Position <= 0 ? "P—" : $"P{s.Position}";
             RaceInfoPrimary = $"{posText}   {lapText}";
             // Prefers laps remaining, then time remaining, then the track name. 754 seconds shows
-            // "12:34 remaining". The mm format drops hours, so 3700 s shows "01:40".
-            RaceInfoSecondary = s.SessionLapsRemaining > 0 ? $"{s.SessionLapsRemaining} laps remaining" : s.SessionTimeRemaining > 0 ? TimeSpan.FromSeconds(s.SessionTimeRemaining).ToString(@"mm\:ss") + " remaining" : Track;
+            // "12:34 remaining"; an hour or more leads with the hours, so 3700 s shows "1:01:40".
+            RaceInfoSecondary = s.SessionLapsRemaining > 0 ? $"{s.SessionLapsRemaining} laps remaining" : s.SessionTimeRemaining > 0 ? (s.SessionTimeRemaining >= 3600 ? $"{(int)(s.SessionTimeRemaining / 3600)}:" : "") + TimeSpan.FromSeconds(s.SessionTimeRemaining).ToString(@"mm\:ss") + " remaining" : Track;
             // Gear -1 is reverse and 0 is neutral.
             var gear = s.Gear == -1 ? "R" : s.Gear == 0 ? "N" : s.Gear.ToString();
             // Show telemetry in the driver's configured units.
