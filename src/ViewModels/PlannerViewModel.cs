@@ -160,7 +160,8 @@ public sealed class PlannerViewModel : ViewModelBase
 
     private void LoadEditor(PlannerEvent model)
     {
-        Title = model.Title; EventDate = model.StartLocal.Date; TimeText = model.StartLocal.ToString("h:mm tt");
+        // A culture without AM/PM markers gets a 24-hour time, so SaveEvent parses back the same hour.
+        Title = model.Title; EventDate = model.StartLocal.Date; TimeText = model.StartLocal.ToString(System.Globalization.DateTimeFormatInfo.CurrentInfo.PMDesignator.Length == 0 ? "HH:mm" : "h:mm tt");
         Track = model.Track; CarSeries = model.CarSeries; EventType = model.EventType; Notes = model.Notes;
         StatusText = $"Editing ‘{model.Title}’.";
         RefreshDeleteCommand();
