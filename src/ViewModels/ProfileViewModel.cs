@@ -151,19 +151,19 @@ public sealed class ProfileViewModel : ViewModelBase
             SecurityPolicy.EnsureDataRoot();
             var folder = SecurityPolicy.DataPath("profile");
             Directory.CreateDirectory(folder);
-            // Earlier avatar files are cleared first; a failed delete is ignored so one locked
-            // file does not block the new photo.
-            foreach (var old in Directory.EnumerateFiles(folder, "racer-avatar.*"))
-            {
-                try { SecurityPolicy.SafeDeleteFile(old); }
-                catch { }
-            }
             var destination = Path.GetFullPath(SecurityPolicy.DataPath("profile", "racer-avatar.png"));
             NormalizeAndSaveProfileImage(source.FullName, destination);
             // Re-reading the saved file proves WPF can show it before the path is stored in
             // settings.
             var image = LoadProfileImage(destination)
                 ?? throw new InvalidDataException("WPF could not decode the selected image.");
+            // Other earlier avatar files are cleared only once the new photo is proven; a failed
+            // delete is ignored so one locked file does not block the new photo.
+            foreach (var old in Directory.EnumerateFiles(folder, "racer-avatar.*").Where(x => !string.Equals(Path.GetFullPath(x), destination, StringComparison.OrdinalIgnoreCase)))
+            {
+                try { SecurityPolicy.SafeDeleteFile(old); }
+                catch { }
+            }
             ProfileImagePath = destination;
             ProfileImageSource = image;
             _settings.Current.RacerProfileImagePath = destination;
@@ -208,9 +208,9 @@ public sealed class ProfileViewModel : ViewModelBase
             2 => new ScaleTransform(-1, 1),
             3 => new RotateTransform(180),
             4 => new ScaleTransform(1, -1),
-            5 => BuildTransform(new ScaleTransform(-1, 1), new RotateTransform(90)),
+            5 => BuildTransform(new ScaleTransform(-1, 1), new RotateTransform(270)),
             6 => new RotateTransform(90),
-            7 => BuildTransform(new ScaleTransform(-1, 1), new RotateTransform(270)),
+            7 => BuildTransform(new ScaleTransform(-1, 1), new RotateTransform(90)),
             8 => new RotateTransform(270),
             _ => null
         };
