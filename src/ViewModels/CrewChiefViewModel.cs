@@ -850,6 +850,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
             _paceCarSampleLapPct = double.NaN;
             _paceCarSampleUtc = DateTime.MinValue;
             _paceCarWasMoving = false;
+            _paceCarMotionConfirmSamples = 0;
         }
     }
 

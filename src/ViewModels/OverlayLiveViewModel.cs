@@ -518,7 +518,7 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         Clutch = Math.Clamp(double.IsFinite(s.Clutch) ? s.Clutch : 0, 0, 100);
         Steering = double.IsFinite(s.Steering) ? s.Steering : 0;
         if (s.SteeringMaxDegrees > 1) SteeringRangeDegrees = Math.Clamp(s.SteeringMaxDegrees, 30, 1080);
-        SteeringText = $"{s.Steering:+0;-0;0}°";
+        SteeringText = $"{Steering:+0;-0;0}°";
         // Shift thresholds only move when the snapshot provides them, so one
         // sample without them cannot regress the shift lights.
         if (s.ShiftLightFirstRpm > 0) FirstShiftRpm = s.ShiftLightFirstRpm;
@@ -779,5 +779,6 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         TowTimeRemaining = 0;
         PitRepairTimeRemaining = 0;
         PitOptionalRepairTimeRemaining = 0;
+        Raise(nameof(PitServiceCountdown));
     }
 }

@@ -13,7 +13,7 @@ using System.Windows.Threading;
 /// </summary>
 public sealed class SetupsViewModel : ViewModelBase
 {
-    private readonly FileSystemWatcher _watcher;
+    private readonly FileSystemWatcher? _watcher;
 
     public ObservableCollection<SetupFileItem> Setups { get; } = new();
     public string SetupFolder =>
@@ -130,7 +130,9 @@ public sealed class SetupsViewModel : ViewModelBase
             Raise(nameof(SetupCount));
             Raise(nameof(SetupCountText));
 
-            StatusText = found.Count == 0
+            // Without a watcher the warning from the constructor stays in place.
+            StatusText = _watcher is null ? "SETUP FOLDER WATCHER UNAVAILABLE — USE REFRESH"
+                : found.Count == 0
                 ? "NO .STO SETUPS FOUND YET — PRT IS WATCHING THIS FOLDER LIVE"
                 : "READY — " + SetupCountText;
         }
