@@ -522,9 +522,10 @@ private void DrawCars(DrawingContext dc, TrackMapViewModel vm, Func<double, Poin
         {
             var g = new StreamGeometry();
             if (points.Count == 0) return g;
-            // The geometry is frozen inside the using block; StreamGeometry content only takes
-            // effect once the context is closed, which happens on return.
-            using (var c = g.Open()) { c.BeginFigure(points[0], false, close); foreach (var p in points.Skip(1)) c.LineTo(p, true, false); g.Freeze(); return g; }
+            // StreamGeometry content only takes effect once the context is closed at the end of the
+            // using block, so the geometry is frozen after it.
+            using (var c = g.Open()) { c.BeginFigure(points[0], false, close); foreach (var p in points.Skip(1)) c.LineTo(p, true, false); }
+            g.Freeze(); return g;
         }
         /// <summary>
         /// Maps any value into [0, 1); the extra check covers a tiny negative value whose result
