@@ -164,6 +164,16 @@ internal sealed class PitBoxPanel : Grid
             _pitFlashTimer.Stop();
             if (_vm is not null) _vm.PropertyChanged -= OnTelemetryChanged;
         };
+        // Loading again undoes Unloaded: the handler is attached once more (removed first so it
+        // never fires twice) and the timer restarts, with the displays refreshed right away.
+        Loaded += (_, _) =>
+        {
+            if (_vm is not null) { _vm.PropertyChanged -= OnTelemetryChanged; _vm.PropertyChanged += OnTelemetryChanged; }
+            _pitFlashTimer.Start();
+            UpdatePitSpeedIndicator();
+            UpdatePitServiceState();
+            UpdateFuelDisplay();
+        };
     }
 
     private void OnTelemetryChanged(object? sender, PropertyChangedEventArgs e)
@@ -184,6 +194,10 @@ internal sealed class PitBoxPanel : Grid
             nameof(OverlayLiveViewModel.LrTireHealth) or
             nameof(OverlayLiveViewModel.RrTireHealth))
             Dispatcher.BeginInvoke(UpdatePitServiceState);
+
+        // Fuel is raised again in the new unit when the fuel unit setting changes.
+        if (e.PropertyName == nameof(OverlayLiveViewModel.Fuel))
+            Dispatcher.BeginInvoke(UpdateFuelDisplay);
     }
 
     private void UpdatePitSpeedIndicator()
