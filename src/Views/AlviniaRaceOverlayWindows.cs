@@ -141,9 +141,10 @@ namespace SelreFen.Views
         }
         private void Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // Only radar properties trigger a repaint, and it is queued at Render priority because
-            // PropertyChanged may come from another thread.
-            if (e.PropertyName is nameof(OverlayLiveViewModel.RadarLeftActive) or nameof(OverlayLiveViewModel.RadarRightActive) or nameof(OverlayLiveViewModel.RadarLeftTwoCars) or nameof(OverlayLiveViewModel.RadarRightTwoCars) or nameof(OverlayLiveViewModel.RadarDataAvailable))
+            // Radar properties and each applied telemetry frame (which moves the lamp pulse) trigger
+            // a repaint, and it is queued at Render priority because PropertyChanged may come from
+            // another thread.
+            if (e.PropertyName is nameof(OverlayLiveViewModel.RadarLeftActive) or nameof(OverlayLiveViewModel.RadarRightActive) or nameof(OverlayLiveViewModel.RadarLeftTwoCars) or nameof(OverlayLiveViewModel.RadarRightTwoCars) or nameof(OverlayLiveViewModel.RadarDataAvailable) or nameof(OverlayLiveViewModel.DashFrameSequence))
                 Dispatcher.BeginInvoke(new Action(InvalidateVisual), System.Windows.Threading.DispatcherPriority.Render);
         }
         protected override void OnRender(DrawingContext dc)
@@ -185,8 +186,8 @@ namespace SelreFen.Views
             // Example: max(21.4, 28.1) = 28.1 px.
             var spacing = Math.Max(radius * 2.65, availableHeight * .26);
             var first = track.Top + track.Height / 2 - spacing;
-            // The pulse is driven by the wall-clock millisecond, so it advances only when
-            // something triggers a repaint; phase stays in 0.58–1.0. Example: at 125 ms, sin(0.5π)
+            // The pulse is driven by the wall-clock millisecond and advances with each telemetry
+            // frame's repaint; phase stays in 0.58–1.0. Example: at 125 ms, sin(0.5π)
             // = 1 gives phase 1.0, and at 250 ms, sin(π) = 0 gives 0.58.
             var phase = 0.58 + 0.42 * Math.Abs(Math.Sin(DateTime.UtcNow.Millisecond / 1000.0 * Math.PI * 4));
             for (var i = 0; i < 3; i++)
@@ -345,9 +346,9 @@ namespace SelreFen.Views
         }
         private void FadeTo(double target, double seconds)
         {
-            // With FillBehavior.Stop, opacity returns to its base value of 1 when the fade ends,
-            // so the panel reappears after 0.75–0.8 s unless something else changes it.
-            var fade = new DoubleAnimation(target, TimeSpan.FromSeconds(seconds)) { FillBehavior = FillBehavior.Stop };
+            // FillBehavior.HoldEnd keeps the faded value once the fade ends; the next flag change
+            // or edit mode clears the animation and shows the panel again.
+            var fade = new DoubleAnimation(target, TimeSpan.FromSeconds(seconds)) { FillBehavior = FillBehavior.HoldEnd };
             BeginAnimation(OpacityProperty, fade);
         }
         private static bool IsFlashingFlag(string flag)
