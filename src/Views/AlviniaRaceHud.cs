@@ -210,7 +210,13 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
                 or nameof(OverlayLiveViewModel.Delta)
                 or nameof(OverlayLiveViewModel.Best)
                 or nameof(OverlayLiveViewModel.Fuel)
-                or nameof(OverlayLiveViewModel.Incidents),
+                or nameof(OverlayLiveViewModel.Incidents)
+                or nameof(OverlayLiveViewModel.Remaining)
+                or nameof(OverlayLiveViewModel.FuelLaps)
+                or nameof(OverlayLiveViewModel.StrengthOfField)
+                or nameof(OverlayLiveViewModel.Split)
+                or nameof(OverlayLiveViewModel.SessionType)
+                or nameof(OverlayLiveViewModel.Flag),
             AlviniaOverlayModule.InCarAdjustments => propertyName == nameof(OverlayLiveViewModel.InCarAdjustments),
             AlviniaOverlayModule.CarDamage => propertyName is nameof(OverlayLiveViewModel.DamageTelemetryConnected)
                 or nameof(OverlayLiveViewModel.HasRepairTimerTelemetry)
