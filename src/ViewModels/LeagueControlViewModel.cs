@@ -777,6 +777,13 @@ public sealed class LeagueControlViewModel : ViewModelBase
         Raise(nameof(StandingsStatusText));
     }
 
+    /// <summary>Writes the league file; a failure is shown in place of the caller's success message.</summary>
+    private bool SaveData()
+    {
+        try { _store.Save(_data); return true; }
+        catch (Exception ex) { StatusText = "League data could not be saved: " + ex.Message; return false; }
+    }
+
     private void RefreshCommands()
     {
         foreach (var command in new ICommand[] { AddDriverCommand, RemoveDriverCommand, AddIncidentCommand, SaveRulingCommand, ExportCommand, AddEventCommand, SaveEventCommand, DeleteEventCommand, AddResultCommand, RemoveResultCommand, CaptureLiveResultsCommand, MarkOfficialCommand, RecalculateStandingsCommand, ExportStandingsCommand, ExportResultsCommand, ConnectIracingCommand, RefreshIracingLeaguesCommand, ImportIracingLeagueCommand })
@@ -867,13 +874,6 @@ public sealed class LeagueControlViewModel : ViewModelBase
     public string ResultIncidentsText { get => _resultIncidentsText; set => Set(ref _resultIncidentsText, value); }
     public string ResultPenaltyText { get => _resultPenaltyText; set => Set(ref _resultPenaltyText, value); }
     public string StatusText { get => _statusText; private set => Set(ref _statusText, value); }
-
-    /// <summary>Writes the league file; a failure is shown in place of the caller's success message.</summary>
-    private bool SaveData()
-    {
-        try { _store.Save(_data); return true; }
-        catch (Exception ex) { StatusText = "League data could not be saved: " + ex.Message; return false; }
-    }
 
     public string DriverCountText => $"{Drivers.Count} DRIVERS";
     public string IncidentCountText => $"{Incidents.Count} INCIDENTS";
