@@ -1532,9 +1532,9 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
         }
 
         var now = DateTime.UtcNow;
-        var enteredPitPrecise = false;
-        var exitedPitPrecise = false;
-        var exitedPitLoose = false;
+        var leaderPitting = false;
+        var carAheadPitting = false;
+        var carAheadOffTrack = false;
         var inRaceGreen = !string.IsNullOrWhiteSpace(s.SessionType) &&
                           s.SessionType.Contains("RACE", StringComparison.OrdinalIgnoreCase) &&
                           s.SessionState == SessionStateRacing &&
@@ -1568,9 +1568,9 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
                     // Once confirmed, a leader within 10 s of the player counts as the leader
                     // pitting. Any other car 0.05 to 2.5 s ahead counts as a car ahead pitting.
                     if (car.Position == 1 && Math.Abs(car.GapSeconds) <= 10d)
-                        enteredPitPrecise = true;
+                        leaderPitting = true;
                     else if (car.GapSeconds > 0.05d && car.GapSeconds <= 2.5d)
-                        exitedPitPrecise = true;
+                        carAheadPitting = true;
                 }
                 else if (!nowOnPitLane)
                 {
@@ -1583,7 +1583,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
                     previousTrackLocation != TrackLocationOffTrack &&
                     car.GapSeconds > 0.05 && car.GapSeconds <= 2.5)
                 {
-                    exitedPitLoose = true;
+                    carAheadOffTrack = true;
                 }
             }
         }
@@ -1748,7 +1748,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
             return true;
         }
 
-        if (!_spotterSilenced && exitedPitLoose)
+        if (!_spotterSilenced && carAheadOffTrack)
         {
             _voice.SpeakCue(RaceEngineerCue.SpotterOffTrackAhead, "Car off track ahead. Stay alert.", priority: true);
             return true;
@@ -1788,7 +1788,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
             return true;
         }
 
-        if (!_spotterSilenced && enteredPitPrecise && _chatterLevel != CrewChiefChatterLevel.Off)
+        if (!_spotterSilenced && leaderPitting && _chatterLevel != CrewChiefChatterLevel.Off)
         {
             _voice.SpeakCue(RaceEngineerCue.SpotterLeaderPitting, "Leader is on pit road.");
             _lastAmbientAwarenessUtc = now;
@@ -1798,7 +1798,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
         // Ambient calls share the 8 s gap kept in _lastAmbientAwarenessUtc. The leader-pitting
         // call ignores that gap but still resets it.
         if (!_spotterSilenced && _chatterLevel != CrewChiefChatterLevel.Off &&
-            exitedPitPrecise && now - _lastAmbientAwarenessUtc >= TimeSpan.FromSeconds(8))
+            carAheadPitting && now - _lastAmbientAwarenessUtc >= TimeSpan.FromSeconds(8))
         {
             _voice.SpeakCue(RaceEngineerCue.SpotterCarAheadPitting, "Car ahead is pitting.");
             _lastAmbientAwarenessUtc = now;
