@@ -1224,17 +1224,17 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        var now2 = DateTime.UtcNow;
+        var spotterNow = DateTime.UtcNow;
         // Debounce: a new state must hold for 500 ms on consecutive ticks before it is spoken. Any
         // change of the candidate restarts the wait and returns without speaking.
         if (state != _spotterCandidateState)
         {
             _spotterCandidateState = state;
-            _spotterCandidateSinceUtc = now2;
+            _spotterCandidateSinceUtc = spotterNow;
             return;
         }
 
-        if (state != _previousSpotterState && now2 - _spotterCandidateSinceUtc < TimeSpan.FromMilliseconds(500))
+        if (state != _previousSpotterState && spotterNow - _spotterCandidateSinceUtc < TimeSpan.FromMilliseconds(500))
             return;
 
         var previousLeft = SpotterLeftActive(_previousSpotterState);
@@ -1262,11 +1262,11 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
             else if (previousRight && !currentRight)
                 _voice.SpeakCue(RaceEngineerCue.SpotterClearRight, "Clear right.", priority: true);
 
-            _lastSpotterRepeatUtc = now2;
+            _lastSpotterRepeatUtc = spotterNow;
         }
         else if (currentLeft ^ currentRight)
         {
-            if (now2 - _lastSpotterRepeatUtc >= SpotterRepeatInterval())
+            if (spotterNow - _lastSpotterRepeatUtc >= SpotterRepeatInterval())
             {
                 var text = currentLeft
                     ? "Hold your line. Still there left."
@@ -1274,7 +1274,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
                 _voice.SpeakCue(currentLeft ? RaceEngineerCue.SpotterStillLeft : RaceEngineerCue.SpotterStillRight,
                     text,
                     priority: true);
-                _lastSpotterRepeatUtc = now2;
+                _lastSpotterRepeatUtc = spotterNow;
             }
         }
 
