@@ -1142,7 +1142,7 @@ public sealed class CrewChiefViewModel : ViewModelBase, IDisposable
         var eligible = s.IsOnTrack && !s.OnPitRoad && s.SpeedMph >= 15d &&
                        s.PlayerTrackLocation is not (TrackLocationInPitStall or TrackLocationApproachingPits) &&
                        s.HasCarLeftRight && SpotterRaceStateEligible(s);
-        var state = eligible && s.CarLeftRight is >= 0 and <= CarLeftRightTwoRight ? s.CarLeftRight : 0;
+        var state = eligible && s.CarLeftRight is >= 0 and <= CarLeftRightTwoRight ? s.CarLeftRight : CarLeftRightOff;
         // The lateral state alone can flag a car that is alongside laterally but well apart along
         // the lap. Requiring overlap in lap position and gap keeps side calls to cars that are
         // actually beside the player.
