@@ -448,13 +448,13 @@ public sealed class LeagueControlViewModel : ViewModelBase
 
         // The roster match is by name, ignoring case, or by exact trimmed car number. A blank
         // number never matches by number.
-        var roster = SelectedLeague?.Drivers.FirstOrDefault(x => string.Equals(x.Name, ResultDriver.Trim(), StringComparison.OrdinalIgnoreCase) ||
+        var rosterDriver = SelectedLeague?.Drivers.FirstOrDefault(x => string.Equals(x.Name, ResultDriver.Trim(), StringComparison.OrdinalIgnoreCase) ||
                                                                  (!string.IsNullOrWhiteSpace(ResultNumber) && x.CarNumber == ResultNumber.Trim()));
         var result = new LeagueResult
         {
-            DriverId = roster?.Id,
+            DriverId = rosterDriver?.Id,
             DriverName = ResultDriver.Trim(),
-            CarNumber = string.IsNullOrWhiteSpace(ResultNumber) ? roster?.CarNumber ?? string.Empty : ResultNumber.Trim(),
+            CarNumber = string.IsNullOrWhiteSpace(ResultNumber) ? rosterDriver?.CarNumber ?? string.Empty : ResultNumber.Trim(),
             StartPosition = Parse(ResultStartText),
             FinishPosition = finish,
             LapsCompleted = Parse(ResultLapsText),
@@ -467,7 +467,7 @@ public sealed class LeagueControlViewModel : ViewModelBase
         // Replaces any earlier result for the same driver, matched by roster id or by name, so
         // re-entering a result does not count it twice.
         SelectedEvent.Results.RemoveAll(x =>
-            (roster is not null && x.DriverId == roster.Id) ||
+            (rosterDriver is not null && x.DriverId == rosterDriver.Id) ||
             string.Equals(x.DriverName, result.DriverName, StringComparison.OrdinalIgnoreCase));
         SelectedEvent.Results.Add(result);
         if (!SaveData()) return;
@@ -508,16 +508,16 @@ public sealed class LeagueControlViewModel : ViewModelBase
         // Rows with blank names are skipped. Cars with no position are processed last.
         foreach (var car in cars.Where(x => !string.IsNullOrWhiteSpace(x.DriverName)).OrderBy(x => x.Position <= 0 ? int.MaxValue : x.Position))
         {
-            var roster = SelectedLeague?.Drivers.FirstOrDefault(x => string.Equals(x.Name, car.DriverName, StringComparison.OrdinalIgnoreCase) || (!string.IsNullOrWhiteSpace(car.CarNumber) && x.CarNumber == car.CarNumber));
+            var rosterDriver = SelectedLeague?.Drivers.FirstOrDefault(x => string.Equals(x.Name, car.DriverName, StringComparison.OrdinalIgnoreCase) || (!string.IsNullOrWhiteSpace(car.CarNumber) && x.CarNumber == car.CarNumber));
             // && binds tighter than ||. A row matches either on roster id, when the driver is on
             // the roster, or on name, ignoring case.
-            var result = SelectedEvent.Results.FirstOrDefault(x => roster is not null && x.DriverId == roster.Id || string.Equals(x.DriverName, car.DriverName, StringComparison.OrdinalIgnoreCase));
+            var result = SelectedEvent.Results.FirstOrDefault(x => rosterDriver is not null && x.DriverId == rosterDriver.Id || string.Equals(x.DriverName, car.DriverName, StringComparison.OrdinalIgnoreCase));
             if (result is null)
             {
                 result = new LeagueResult();
                 SelectedEvent.Results.Add(result);
             }
-            result.DriverId = roster?.Id;
+            result.DriverId = rosterDriver?.Id;
             result.DriverName = car.DriverName;
             result.CarNumber = car.CarNumber;
             // A position of 0 or less is copied as is, and ApplyPoints then gives it zero base
