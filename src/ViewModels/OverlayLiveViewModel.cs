@@ -268,9 +268,9 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
                 Interlocked.Exchange(ref _latestSnapshot, null);
                 // With no application dispatcher, as during shutdown, only the snapshot reference
                 // is cleared.
-                var Dispatcher = Application.Current?.Dispatcher;
-                if (Dispatcher is null) return;
-                if (Dispatcher.CheckAccess()) ClearTelemetryMemory(); else Dispatcher.BeginInvoke(() => ClearTelemetryMemory());
+                var dispatcher = Application.Current?.Dispatcher;
+                if (dispatcher is null) return;
+                if (dispatcher.CheckAccess()) ClearTelemetryMemory(); else dispatcher.BeginInvoke(() => ClearTelemetryMemory());
             }
         };
         _telemetry.StatusChanged += _telemetryStatusHandler;
@@ -289,83 +289,83 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
 
     private void DispatcherHudTimer_Tick(object? sender, EventArgs e)
     {
-        var Sequence = Interlocked.Read(ref _latestHudSequence);
+        var sequence = Interlocked.Read(ref _latestHudSequence);
         // Skip the tick when no new HUD frame arrived since the last one applied, so an idle feed
         // does no work.
-        if (Sequence == _appliedHudSequence) return;
-        var HudFrame = Volatile.Read(ref _latestHudFrame);
-        if (HudFrame is null) return;
+        if (sequence == _appliedHudSequence) return;
+        var hudFrame = Volatile.Read(ref _latestHudFrame);
+        if (hudFrame is null) return;
         // Mark the sequence applied only once a frame exists; a null frame is retried on the next
         // tick.
-        _appliedHudSequence = Sequence;
-        ApplyHudFrame(HudFrame);
+        _appliedHudSequence = sequence;
+        ApplyHudFrame(hudFrame);
     }
 
-    private void ApplyHudFrame(HudTelemetryFrame Hud)
+    private void ApplyHudFrame(HudTelemetryFrame hud)
     {
         // SpeedMph is already mph; kph is derived for display only.
-        var Kph = _settings.Current.SpeedUnit == SpeedUnit.Kph;
-        var Display = Kph ? Hud.SpeedMph * 1.609344 : Hud.SpeedMph;
-        SpeedValue = Display;
-        Speed = Display.ToString("0");
-        SpeedUnitLabel = Kph ? "KM/H" : "MPH";
-        RpmValue = Hud.Rpm;
-        Rpm = Hud.Rpm.ToString("N0");
-        Gear = Hud.Gear == -1 ? "R" : (Hud.Gear == 0 ? "N" : Hud.Gear.ToString());
+        var kph = _settings.Current.SpeedUnit == SpeedUnit.Kph;
+        var displaySpeed = kph ? hud.SpeedMph * 1.609344 : hud.SpeedMph;
+        SpeedValue = displaySpeed;
+        Speed = displaySpeed.ToString("0");
+        SpeedUnitLabel = kph ? "KM/H" : "MPH";
+        RpmValue = hud.Rpm;
+        Rpm = hud.Rpm.ToString("N0");
+        Gear = hud.Gear == -1 ? "R" : (hud.Gear == 0 ? "N" : hud.Gear.ToString());
         // Non-finite pedal values read as 0, and the result is held within 0–100 for the bars.
-        Throttle = Math.Clamp(double.IsFinite(Hud.Throttle) ? Hud.Throttle : 0, 0, 100);
-        Brake = Math.Clamp(double.IsFinite(Hud.Brake) ? Hud.Brake : 0, 0, 100);
-        Clutch = Math.Clamp(double.IsFinite(Hud.Clutch) ? Hud.Clutch : 0, 0, 100);
-        Steering = double.IsFinite(Hud.Steering) ? Hud.Steering : 0;
+        Throttle = Math.Clamp(double.IsFinite(hud.Throttle) ? hud.Throttle : 0, 0, 100);
+        Brake = Math.Clamp(double.IsFinite(hud.Brake) ? hud.Brake : 0, 0, 100);
+        Clutch = Math.Clamp(double.IsFinite(hud.Clutch) ? hud.Clutch : 0, 0, 100);
+        Steering = double.IsFinite(hud.Steering) ? hud.Steering : 0;
         // A steering range of 1 degree or less is treated as absent and keeps the previous range;
         // valid values are clamped to 30–1080.
-        if (Hud.SteeringMaxDegrees > 1) SteeringRangeDegrees = Math.Clamp(Hud.SteeringMaxDegrees, 30, 1080);
+        if (hud.SteeringMaxDegrees > 1) SteeringRangeDegrees = Math.Clamp(hud.SteeringMaxDegrees, 30, 1080);
         SteeringText = $"{Steering:+0;-0;0}°";
-        OnPitRoad = Hud.OnPitRoad;
-        RadioTransmitCarIdx = Hud.RadioTransmitCarIdx;
+        OnPitRoad = hud.OnPitRoad;
+        RadioTransmitCarIdx = hud.RadioTransmitCarIdx;
         // The radar must never claim "clear" when the car is off track or in the
         // pits; a missing/out-of-range value falls back to 0 (clear) rather than
         // publishing a misleading threat side.
-        RadarDataAvailable = Hud.IsOnTrack && !Hud.OnPitRoad;
+        RadarDataAvailable = hud.IsOnTrack && !hud.OnPitRoad;
         // Out-of-range codes, a missing member or no radar data all collapse to 0 so no side
         // lights up.
-        var LeftRight = RadarDataAvailable && Hud.HasCarLeftRight
-            && Hud.CarLeftRight is >= 0 and <= 6
-            ? Hud.CarLeftRight : 0;
-        CarLeftRight = LeftRight;
+        var leftRight = RadarDataAvailable && hud.HasCarLeftRight
+            && hud.CarLeftRight is >= 0 and <= 6
+            ? hud.CarLeftRight : 0;
+        CarLeftRight = leftRight;
         // CarLeftRight codes used here: 2 left, 3 right, 4 both sides, 5 two on the left, 6 two on
         // the right; anything else shows nothing.
-        RadarLeftActive = LeftRight is 2 or 4 or 5;
-        RadarRightActive = LeftRight is 3 or 4 or 6;
-        RadarLeftTwoCars = LeftRight == 5;
-        RadarRightTwoCars = LeftRight == 6;
+        RadarLeftActive = leftRight is 2 or 4 or 5;
+        RadarRightActive = leftRight is 3 or 4 or 6;
+        RadarLeftTwoCars = leftRight == 5;
+        RadarRightTwoCars = leftRight == 6;
         // Refresh each relative car's lap position from the in-car block and
         // estimate its gap from the lap distance and the current speed.
-        if (Hud.HasLapDistPct && Hud.CarLapDistPct.Length > 0 && Hud.TrackLengthMeters > 100)
+        if (hud.HasLapDistPct && hud.CarLapDistPct.Length > 0 && hud.TrackLengthMeters > 100)
         {
             // Player speed in m/s (mph × 0.44704), floored at 8 m/s so a stopped or crawling car
             // does not blow the gap estimate up toward infinity.
-            var Ma=Math.Max(8,Hud.SpeedMph*0.44704);
-            foreach (var Relative in RelativeCars)
+            var playerMetersPerSecond=Math.Max(8,hud.SpeedMph*0.44704);
+            foreach (var relative in RelativeCars)
             {
-                if (Relative.CarIdx>=0&&Relative.CarIdx<Hud.CarLapDistPct.Length)
+                if (relative.CarIdx>=0&&relative.CarIdx<hud.CarLapDistPct.Length)
                 {
-                    var Pct=Hud.CarLapDistPct[Relative.CarIdx];
-                    if (double.IsFinite(Pct)&&Pct is >=0 and <=1)
+                    var lapDistPct=hud.CarLapDistPct[relative.CarIdx];
+                    if (double.IsFinite(lapDistPct)&&lapDistPct is >=0 and <=1)
                     {
-                        Relative.LapDistPct=Pct;
-                        if (!Relative.IsPlayer)
+                        relative.LapDistPct=lapDistPct;
+                        if (!relative.IsPlayer)
                         {
                             // Gap estimate in seconds: lap fraction times track length gives
                             // metres, divided by the player's speed in m/s. Example: delta 0.01 on
                             // a 5000 m track at 20 m/s gives 2.5 s; a car behind gives a negative
                             // gap.
-                            var Delta=SignedLapDelta(Hud.LapDistPct,Pct);Relative.GapSeconds=Delta*
-                            Hud.TrackLengthMeters/Ma;
+                            var lapDelta=SignedLapDelta(hud.LapDistPct,lapDistPct);relative.GapSeconds=lapDelta*
+                            hud.TrackLengthMeters/playerMetersPerSecond;
                         }
                         else
                         {
-                            Relative.GapSeconds=0;
+                            relative.GapSeconds=0;
                         }
                     }
                 }
@@ -391,16 +391,16 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
 
     private void DispatcherLiveTimer_Tick(object? sender, EventArgs e)
     {
-        var Sequence=Interlocked.Read(ref _latestSequence);
+        var sequence=Interlocked.Read(ref _latestSequence);
         // A sequence change with a null snapshot, as after a disconnect clear, leaves the applied
         // sequence alone, so the next real snapshot is still applied.
-        if(Sequence!=_appliedSequence)
+        if(sequence!=_appliedSequence)
         {
-            var Snapshot = Volatile.Read(ref _latestSnapshot);
-            if (Snapshot is not null)
+            var snapshot = Volatile.Read(ref _latestSnapshot);
+            if (snapshot is not null)
             {
-                _appliedSequence=Sequence;
-                Apply(Snapshot); DashFrameSequence = Sequence;
+                _appliedSequence=sequence;
+                Apply(snapshot); DashFrameSequence = sequence;
             }
         }
         // Runs every tick, even without a new snapshot, so the time countdown keeps moving between
@@ -420,17 +420,17 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         if (_remainingUsesLaps || _remainingAnchorSeconds <= 0 || _remainingAnchorUtc == DateTime.MinValue) return;
         // Example: anchored at 600 s and 12.4 s of wall clock later, this gives 587.6 s, shown as
         // 9:48.
-        var Left = Math.Max(0, _remainingAnchorSeconds - (DateTime.UtcNow - _remainingAnchorUtc).TotalSeconds);
-        Remaining = FormatCountdown(Left);
+        var secondsLeft = Math.Max(0, _remainingAnchorSeconds - (DateTime.UtcNow - _remainingAnchorUtc).TotalSeconds);
+        Remaining = FormatCountdown(secondsLeft);
     }
 
-    private static string FormatCountdown(double Seconds)
+    private static string FormatCountdown(double seconds)
     {
-        if (!double.IsFinite(Seconds) || Seconds <= 0) return "—";
+        if (!double.IsFinite(seconds) || seconds <= 0) return "—";
         // Seconds are rounded up so 0.2 s left still shows 0:01, and 0 or less shows a dash rather
         // than 0:00.
-        var T = TimeSpan.FromSeconds(Math.Ceiling(Seconds));
-        return T.TotalHours >= 1 ? T.ToString(@"h\:mm\:ss") : T.ToString(@"m\:ss");
+        var time = TimeSpan.FromSeconds(Math.Ceiling(seconds));
+        return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss") : time.ToString(@"m\:ss");
     }
 
     /// <summary>
@@ -465,11 +465,11 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         // Delta only means something once a best lap exists; the format always carries a sign,
         // such as +0.250 or -0.125.
         Delta = s.BestLapTime > 0 ? $"{s.Delta:+0.000;-0.000;0.000}" : "—";
-        var Kph = _settings.Current.SpeedUnit == SpeedUnit.Kph;
-        var Display = Kph ? s.SpeedMph * 1.609344 : s.SpeedMph;
-        Speed = Display.ToString("0");
-        SpeedUnitLabel = Kph ? "KM/H" : "MPH";
-        SpeedValue = Display;
+        var kph = _settings.Current.SpeedUnit == SpeedUnit.Kph;
+        var displaySpeed = kph ? s.SpeedMph * 1.609344 : s.SpeedMph;
+        Speed = displaySpeed.ToString("0");
+        SpeedUnitLabel = kph ? "KM/H" : "MPH";
+        SpeedValue = displaySpeed;
         OnPitRoad = s.OnPitRoad;
         PitLimiterActive = s.PitSpeedLimiterActive;
         PitSpeedLimitMph = s.PitSpeedLimitMph;
@@ -501,14 +501,14 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         RrTireHealth = Math.Clamp(double.IsFinite(s.RrTireWearPercent) ? s.RrTireWearPercent : 0, 0, 100);
         RadarDataAvailable = s.IsOnTrack && !s.OnPitRoad;
         RadarGeometryReady = _trackMaps.LivePositionMapReady && s.TrackLengthMeters > 100;
-        var LeftRight = RadarDataAvailable && s.HasCarLeftRight
+        var leftRight = RadarDataAvailable && s.HasCarLeftRight
             && s.CarLeftRight is >= 0 and <= 6
             ? s.CarLeftRight : 0;
-        CarLeftRight = LeftRight;
-        RadarLeftActive = LeftRight is 2 or 4 or 5;
-        RadarRightActive = LeftRight is 3 or 4 or 6;
-        RadarLeftTwoCars = LeftRight == 5;
-        RadarRightTwoCars = LeftRight == 6;
+        CarLeftRight = leftRight;
+        RadarLeftActive = leftRight is 2 or 4 or 5;
+        RadarRightActive = leftRight is 3 or 4 or 6;
+        RadarLeftTwoCars = leftRight == 5;
+        RadarRightTwoCars = leftRight == 6;
         InCarAdjustments = s.InCarAdjustments ?? Array.Empty<InCarAdjustmentValue>();
         Gear = s.Gear == -1 ? "R" : (s.Gear == 0 ? "N" : s.Gear.ToString());
         RpmValue = s.Rpm;
@@ -528,20 +528,20 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         // Keeps last above first so the shift-light span is never zero or negative; example: first
         // 7000, last 6500, shift 7200 gives last 8000.
         if (LastShiftRpm <= FirstShiftRpm) LastShiftRpm = Math.Max(FirstShiftRpm + 1000, ShiftRpmValue);
-        var Liters=_settings.Current.FuelUnit==FuelUnit.Liters;
-        var Fuel=Liters?s.FuelGallons*3.785411784:s.FuelGallons;
+        var liters=_settings.Current.FuelUnit==FuelUnit.Liters;
+        var fuel=liters?s.FuelGallons*3.785411784:s.FuelGallons;
         // !(x > 0) also catches NaN, so an unknown fuel level shows a dash instead of NaN.
-        this.Fuel=!(Fuel>0)?"—":$"{Fuel:0.0} {(Liters?"L":"gal")}";
+        Fuel=!(fuel>0)?"—":$"{fuel:0.0} {(liters?"L":"gal")}";
         FuelLaps=!(s.FuelLapsRemaining>0)?"LEARNING":$"{s.FuelLapsRemaining:0.0} laps";
-        var Celsius=_settings.Current.TemperatureUnit==TemperatureUnit.Celsius;
-        var TrackTemperature=Celsius?(s.TrackTempF-32)*5/9:s.TrackTempF;
-        var AirTemperature=Celsius?(s.AirTempF-32)*5/9:s.AirTempF;
+        var celsius=_settings.Current.TemperatureUnit==TemperatureUnit.Celsius;
+        var trackTemperature=celsius?(s.TrackTempF-32)*5/9:s.TrackTempF;
+        var airTemperature=celsius?(s.AirTempF-32)*5/9:s.AirTempF;
         // The zero-or-below check is made on the Fahrenheit input, so a reading at or below 0 °F
         // shows a dash whatever the display unit.
-        Temp=!(s.TrackTempF>0)?"—":$"{TrackTemperature:0}°{(Celsius?"C":"F")}";
-        Air=!(s.AirTempF>0)?"—":$"{AirTemperature:0}°{(Celsius?"C":"F")}";
-        var Wind=Kph?s.WindMph*1.609344:s.WindMph;
-        this.Wind=$"{Wind:0} {(Kph?"km/h":"mph")}";
+        Temp=!(s.TrackTempF>0)?"—":$"{trackTemperature:0}°{(celsius?"C":"F")}";
+        Air=!(s.AirTempF>0)?"—":$"{airTemperature:0}°{(celsius?"C":"F")}";
+        var wind=kph?s.WindMph*1.609344:s.WindMph;
+        Wind=$"{wind:0} {(kph?"km/h":"mph")}";
         Humidity=$"{s.HumidityPercent:0}%";
         Incidents=s.IncidentCount.ToString();
         Flag=string.IsNullOrWhiteSpace(s.FlagText)?"GREEN":s.FlagText;
@@ -584,123 +584,123 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
             RelativeCars.Clear();
             // Takes the nine cars with the smallest absolute gap, then orders them from furthest
             // ahead (most negative) to furthest behind.
-            foreach(var Relative in s.RelativeCars.OrderBy(x=>Math.Abs(x.GapSeconds)).Take(9).OrderBy(x=>x.GapSeconds)) RelativeCars.Add(Relative);
+            foreach(var relative in s.RelativeCars.OrderBy(x=>Math.Abs(x.GapSeconds)).Take(9).OrderBy(x=>x.GapSeconds)) RelativeCars.Add(relative);
             Standings.Clear();
             // Cars without a valid position are left out of the standings.
-            foreach(var Standing in s.StandingsCars.Where(x=>x.Position>0).OrderBy(x=>x.Position)) Standings.Add(Standing);
+            foreach(var standing in s.StandingsCars.Where(x=>x.Position>0).OrderBy(x=>x.Position)) Standings.Add(standing);
             RadarBlips.Clear();
             if(RadarDataAvailable)
             {
                 // Player speed in m/s (mph / 2.2369…), floored at 5 m/s, used to turn each car's
                 // gap in seconds into metres along the track.
-                var Dt=Math.Max(5,s.SpeedMph/2.2369362921);
-                var Candidates=new List<RadarBlipSnapshot>();
+                var playerMetersPerSecond=Math.Max(5,s.SpeedMph/2.2369362921);
+                var candidates=new List<RadarBlipSnapshot>();
                 // Only non-player cars off pit road with a valid lap fraction and a track location
                 // of 3 or -99 are radar candidates; the 64 closest by gap are considered.
-                foreach(var Relative in s.RelativeCars.Where(C=>!C.IsPlayer&&!C.OnPitRoad&&C.TrackLocation is 3 or -99&&
-                C.LapDistPct>=0&&C.LapDistPct<=1).OrderBy(C=>Math.Abs(C.GapSeconds)).Take(64))
+                foreach(var relative in s.RelativeCars.Where(c=>!c.IsPlayer&&!c.OnPitRoad&&c.TrackLocation is 3 or -99&&
+                c.LapDistPct>=0&&c.LapDistPct<=1).OrderBy(c=>Math.Abs(c.GapSeconds)).Take(64))
                 {
-                    var GeometryReady=s.HasLapDistPct&&s.TrackLengthMeters>100;
-                    var Along=double.IsFinite(Relative.GapSeconds)
-                        ?Relative.GapSeconds*Dt
+                    var geometryReady=s.HasLapDistPct&&s.TrackLengthMeters>100;
+                    var along=double.IsFinite(relative.GapSeconds)
+                        ?relative.GapSeconds*playerMetersPerSecond
                         :double.NaN;
-                    var Lateral=0d;
-                    var Projected=false;
-                    if(GeometryReady)
+                    var lateral=0d;
+                    var projected=false;
+                    if(geometryReady)
                     {
-                        var PercentAlong=SignedLapDelta(
+                        var alongFromLapDistance=SignedLapDelta(
                             s.LapDistPct,
-                            Relative.LapDistPct)*s.TrackLengthMeters;
+                            relative.LapDistPct)*s.TrackLengthMeters;
                         // Keep the time-based distance unless it is not finite or disagrees with
                         // the lap-distance distance by more than 25 m; then the lap-distance
                         // figure wins.
-                        if(!double.IsFinite(Along)||
-                            Math.Abs(Along-PercentAlong)>25)
+                        if(!double.IsFinite(along)||
+                            Math.Abs(along-alongFromLapDistance)>25)
                         {
-                            Along=PercentAlong;
+                            along=alongFromLapDistance;
                         }
 
-                        Projected=_trackMaps
+                        projected=_trackMaps
                             .TryProjectRelative(
                                 s.LapDistPct,
-                                Relative.LapDistPct,
+                                relative.LapDistPct,
                                 s.TrackLengthMeters,
-                                out var Right,
-                                out var Forward);
+                                out var right,
+                                out var forward);
                         // When the track map projects the pair, its right/forward offsets replace
                         // both lateral and along; a non-finite result or one farther than 25 m
                         // drops the car entirely rather than falling back.
-                        if(Projected)
+                        if(projected)
                         {
-                            if(!double.IsFinite(Right)||
-                                !double.IsFinite(Forward))
+                            if(!double.IsFinite(right)||
+                                !double.IsFinite(forward))
                             {
                                 continue;
                             }
 
-                            var Magnitude=Math.Sqrt(
-                                (Right*Right)+
-                                (Forward*Forward));
-                            if(!double.IsFinite(Magnitude)||
-                                Magnitude>25)
+                            var magnitude=Math.Sqrt(
+                                (right*right)+
+                                (forward*forward));
+                            if(!double.IsFinite(magnitude)||
+                                magnitude>25)
                             {
                                 continue;
                             }
 
-                            Lateral=Right;
-                            Along=Forward;
+                            lateral=right;
+                            along=forward;
                         }
                     }
 
                     // Only cars within 25 m ahead or behind become blips; lateral is clamped to
                     // ±12 m for the radar width.
-                    if(double.IsFinite(Along)&&
-                        Math.Abs(Along)<=25)
+                    if(double.IsFinite(along)&&
+                        Math.Abs(along)<=25)
                     {
-                        Candidates.Add(new RadarBlipSnapshot
+                        candidates.Add(new RadarBlipSnapshot
                         {
-                            CarIdx=Relative.CarIdx,
-                            CarNumber=Relative.CarNumber,
+                            CarIdx=relative.CarIdx,
+                            CarNumber=relative.CarNumber,
                             RightMeters=Math.Clamp(
-                                Lateral,-12,12),
+                                lateral,-12,12),
                             ForwardMeters=Math.Clamp(
-                                Along,-25,25),
-                            GeometryReady=Projected,
+                                along,-25,25),
+                            GeometryReady=projected,
                             SpotterBacked=false
                         });
                     }
                 }
                 // Indexes of candidates already claimed by a spotter slot, so left and right never
                 // reuse the same blip.
-                var Used=new HashSet<int>();
+                var used=new HashSet<int>();
                 // Places one or two spotter-reported cars on the given side. Each reuses the
                 // nearest unused candidate within 14 m ahead or behind, moving it to the side lane
                 // at 3.2 m, then 5.4 m; with none available a synthetic blip is added with a
                 // negative CarIdx below -100 so it cannot match a real car index.
-                void AddSpotterBlip(bool Left,int Count){
-                    for(var I=0;I<Count;I++)
+                void AddSpotterBlip(bool left,int count){
+                    for(var i=0;i<count;i++)
                     {
-                        var Fallback=Candidates
-                            .Select((B,Index)=>new{Blip=B,Index})
-                            .Where(X=>!Used.Contains(X.Index)&&
-                                Math.Abs(X.Blip.ForwardMeters)<=14)
-                            .OrderBy(X=>Math.Abs(X.Blip.ForwardMeters))
+                        var nearest=candidates
+                            .Select((b,index)=>new{Blip=b,Index=index})
+                            .Where(x=>!used.Contains(x.Index)&&
+                                Math.Abs(x.Blip.ForwardMeters)<=14)
+                            .OrderBy(x=>Math.Abs(x.Blip.ForwardMeters))
                             .FirstOrDefault();
-                        var Right=(Left?-1.0:1.0)*(3.2+I*2.2);
-                        if(Fallback is not null)
+                        var right=(left?-1.0:1.0)*(3.2+i*2.2);
+                        if(nearest is not null)
                         {
-                            Fallback.Blip.RightMeters=Right;
-                            Fallback.Blip.SpotterBacked=true;
-                            Used.Add(Fallback.Index);
+                            nearest.Blip.RightMeters=right;
+                            nearest.Blip.SpotterBacked=true;
+                            used.Add(nearest.Index);
                         }
                         else
                         {
-                            Candidates.Add(new RadarBlipSnapshot
+                            candidates.Add(new RadarBlipSnapshot
                             {
-                                CarIdx=-100-Candidates.Count,
+                                CarIdx=-100-candidates.Count,
                                 CarNumber=string.Empty,
-                                RightMeters=Right,
-                                ForwardMeters=I*3,
+                                RightMeters=right,
+                                ForwardMeters=i*3,
                                 GeometryReady=false,
                                 SpotterBacked=true
                             });
@@ -715,10 +715,10 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
                     RadarRightTwoCars?2:RadarRightActive?1:0);
                 // Closest cars first, spotter-backed ones ahead of others at equal distance,
                 // capped at 12 blips.
-                foreach(var Blip in Candidates
-                    .OrderBy(X=>Math.Abs(X.ForwardMeters))
-                    .ThenByDescending(X=>X.SpotterBacked)
-                    .Take(12)) RadarBlips.Add(Blip);
+                foreach(var blip in candidates
+                    .OrderBy(x=>Math.Abs(x.ForwardMeters))
+                    .ThenByDescending(x=>x.SpotterBacked)
+                    .Take(12)) RadarBlips.Add(blip);
             }
             if(ProximityCars.Count>0)ProximityCars.Clear();
         }
@@ -732,10 +732,10 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
     /// </summary>
     private static double SignedLapDelta(double previous, double current)
     {
-        var V = current - previous;
-        if (V > .5) V--;
-        if (V < -.5) V++;
-        return V;
+        var delta = current - previous;
+        if (delta > .5) delta--;
+        if (delta < -.5) delta++;
+        return delta;
     }
 
     private static void EnqueueTrace(Queue<double> queue, double value)
