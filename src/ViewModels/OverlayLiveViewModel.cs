@@ -446,9 +446,8 @@ public sealed class OverlayLiveViewModel : ViewModelBase, IDisposable
         _telemetry.StatusChanged -= _telemetryStatusHandler;
     }
 
-    private void Apply(Models.TelemetrySnapshot snapshot)
+    private void Apply(TelemetrySnapshot s)
     {
-        var s=snapshot;
         Track = s.TrackName;
         Car = s.CarName;
         CarId = s.CarId;
