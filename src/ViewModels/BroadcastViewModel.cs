@@ -370,14 +370,13 @@ namespace SelreFen.ViewModels
         {
             var widget = Widgets.FirstOrDefault(x => x.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
             if (widget == null) return;
-            const double overscan = PlacementOverscan;
-            var minX = -overscan;
-            var minY = -overscan;
+            var minX = -PlacementOverscan;
+            var minY = -PlacementOverscan;
             // Pulls the right and bottom edges back in by the overscan. Math.Max keeps the upper
             // bound at or above the lower one, because Math.Clamp throws when max is less than
             // min.
-            var maxX = CanvasWidth - widget.Width + overscan;
-            var maxY = CanvasHeight - widget.Height + overscan;
+            var maxX = CanvasWidth - widget.Width + PlacementOverscan;
+            var maxY = CanvasHeight - widget.Height + PlacementOverscan;
             widget.X = Math.Clamp(widget.X + deltaX, minX, Math.Max(minX, maxX));
             widget.Y = Math.Clamp(widget.Y + deltaY, minY, Math.Max(minY, maxY));
         }
