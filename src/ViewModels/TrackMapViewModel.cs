@@ -98,10 +98,10 @@ public sealed class TrackMapViewModel : ViewModelBase
                     {
                         if (car.CarIdx >= 0 && car.CarIdx < frame.CarLapDistPct.Length)
                         {
-                            var high = frame.CarLapDistPct[car.CarIdx];
-                            if (double.IsFinite(high) && high >= 0 && high <= 1 && Math.Abs(car.LapDistPct - high) > 0.0000001)
+                            var lapDistPct = frame.CarLapDistPct[car.CarIdx];
+                            if (double.IsFinite(lapDistPct) && lapDistPct >= 0 && lapDistPct <= 1 && Math.Abs(car.LapDistPct - lapDistPct) > 0.0000001)
                             {
-                                car.LapDistPct = high;
+                                car.LapDistPct = lapDistPct;
                                 carPositionsChanged = true;
                             }
                         }
