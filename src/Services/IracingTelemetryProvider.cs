@@ -307,13 +307,13 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
 
         // This is a counter read from the header at offset 12. Metadata is reloaded when it
         // changes, or when no variables are loaded yet after a reopen.
-        int update = _view.ReadInt32(12);
-        if (update == _lastSessionInfoUpdate && _variables.Count > 0)
+        int sessionInfoUpdate = _view.ReadInt32(12);
+        if (sessionInfoUpdate == _lastSessionInfoUpdate && _variables.Count > 0)
         {
             return;
         }
 
-        _lastSessionInfoUpdate = update;
+        _lastSessionInfoUpdate = sessionInfoUpdate;
         LoadVariableHeaders();
         LoadSessionInfo();
     }
@@ -509,9 +509,9 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         // is used for FuelLapsRemaining below.
         UpdateFuelEstimate(lap, fuelLiters);
 
-        double bestLap = PositiveOrZero(ReadDouble("LapBestLapTime", baseOffset));
-        double current = PositiveOrZero(ReadDouble("LapCurrentLapTime", baseOffset));
-        double last = PositiveOrZero(ReadDouble("LapLastLapTime", baseOffset));
+        double bestLapTime = PositiveOrZero(ReadDouble("LapBestLapTime", baseOffset));
+        double currentLapTime = PositiveOrZero(ReadDouble("LapCurrentLapTime", baseOffset));
+        double lastLapTime = PositiveOrZero(ReadDouble("LapLastLapTime", baseOffset));
 
         int sessionNum = _variables.ContainsKey("SessionNum") ? ReadInt("SessionNum", baseOffset) : -1;
         int sessionState = _variables.ContainsKey("SessionState") ? ReadInt("SessionState", baseOffset) : 0;
@@ -663,9 +663,9 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
             PaceCarLapDistPct = hasPaceCarPosition ? paceCarLapDistPct : 0,
             PaceCarTrackLocation = paceCarTrackLocation,
             PaceCarOnPitRoad = paceCarOnPitRoad,
-            CurrentLapTime = current,
-            LastLapTime = last,
-            BestLapTime = bestLap,
+            CurrentLapTime = currentLapTime,
+            LastLapTime = lastLapTime,
+            BestLapTime = bestLapTime,
             SessionNum = sessionNum,
             SessionId = _sessionId,
             SubSessionId = _subSessionId,
@@ -794,7 +794,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                         && sessionState >= 4;
         bool soloPaceLike = IsSoloPaceSession(sessionType);
 
-        var laps = ReadDoubleArray("CarIdxLapDistPct", baseOffset);
+        var lapDistPcts = ReadDoubleArray("CarIdxLapDistPct", baseOffset);
         var positions = ReadIntArray("CarIdxPosition", baseOffset);
         var classPositions = ReadIntArray("CarIdxClassPosition", baseOffset);
         var completedLapsByCar = ReadIntArray("CarIdxLapCompleted", baseOffset);
@@ -806,23 +806,23 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         // Returns empty when the player index is unknown (-1 before session info names it) or
         // outside the array. All gaps are measured from the player, so nothing can be built
         // without it.
-        if (_playerCarIdx is < 0 || _playerCarIdx >= laps.Length)
+        if (_playerCarIdx is < 0 || _playerCarIdx >= lapDistPcts.Length)
         {
             return new List<RelativeCarSnapshot>();
         }
 
         // A negative fraction means the player's car is in the garage or not yet in the world.
-        double player = laps[_playerCarIdx];
-        if (double.IsNaN(player) || player < 0)
+        double playerLapDistPct = lapDistPcts[_playerCarIdx];
+        if (double.IsNaN(playerLapDistPct) || playerLapDistPct < 0)
         {
             return new List<RelativeCarSnapshot>();
         }
 
         var result = new List<RelativeCarSnapshot>();
-        for (int idx = 0; idx < laps.Length; idx++)
+        for (int idx = 0; idx < lapDistPcts.Length; idx++)
         {
-            double lap = laps[idx];
-            if (double.IsNaN(lap) || lap < 0 || lap > 1.01)
+            double lapDistPct = lapDistPcts[idx];
+            if (double.IsNaN(lapDistPct) || lapDistPct < 0 || lapDistPct > 1.01)
             {
                 continue;
             }
@@ -876,7 +876,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
             // start/finish line counts as close, not nearly a lap away. Example: player at 0.95
             // and car at 0.05 gives 0.05 - 0.95 = -0.90, which becomes +0.10, so the car is 10% of
             // a lap ahead.
-            double delta = lap - player;
+            double delta = lapDistPct - playerLapDistPct;
             if (delta > 0.5)
             {
                 delta -= 1.0;
@@ -945,7 +945,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                 ClassPosition = idx < classPositions.Length ? Math.Max(0, classPositions[idx]) : 0,
                 ClassId = driver?.ClassId ?? 0,
                 ClassName = driver?.ClassName ?? string.Empty,
-                LapDistPct = lap,
+                LapDistPct = lapDistPct,
                 GapSeconds = gapSeconds,
                 BestLapTime = idx < bestLaps.Length ? PositiveOrZero(bestLaps[idx]) : 0,
                 LastLapTime = idx < lastLaps.Length ? PositiveOrZero(lastLaps[idx]) : 0,
@@ -1206,7 +1206,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         // driver (including CarIdx -1 filler rows) are skipped.
         foreach (string item in Regex.Split(block, @"(?m)^\s*-\s+Position:\s*").Skip(1))
         {
-            if (!int.TryParse(item.Split('\n')[0].Trim(), out int zeroBase) || zeroBase < 0) continue;
+            if (!int.TryParse(item.Split('\n')[0].Trim(), out int zeroBasedPosition) || zeroBasedPosition < 0) continue;
 
             Match carMatch = Regex.Match(item, @"(?m)^\s*CarIdx:\s*(\d+)\s*$");
             if (!carMatch.Success || !int.TryParse(carMatch.Groups[1].Value, out int carIdx) || !_drivers.TryGetValue(carIdx, out DriverInfo? driver))
@@ -1216,7 +1216,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
 
             // The class position is zero-based too; a row without one takes the overall position.
             Match classMatch = Regex.Match(item, @"(?m)^\s*ClassPosition:\s*(\d+)\s*$");
-            int classZeroBase = classMatch.Success && int.TryParse(classMatch.Groups[1].Value, out int parsedClass) ? parsedClass : zeroBase;
+            int zeroBasedClassPosition = classMatch.Success && int.TryParse(classMatch.Groups[1].Value, out int parsedClass) ? parsedClass : zeroBasedPosition;
 
             double bestLap = ReadSeconds(item, "FastestTime");
             double lastLap = ReadSeconds(item, "LastTime");
@@ -1225,8 +1225,8 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
                 CarIdx = carIdx,
                 DriverName = string.IsNullOrWhiteSpace(driver.Name) ? AnonymousDriverName(carIdx, driver.Number) : driver.Name.Trim(),
                 CarNumber = driver.Number ?? string.Empty,
-                Position = zeroBase + 1,
-                ClassPosition = classZeroBase + 1,
+                Position = zeroBasedPosition + 1,
+                ClassPosition = zeroBasedClassPosition + 1,
                 ClassId = driver.ClassId,
                 ClassName = driver.ClassName ?? string.Empty,
                 BestLapTime = bestLap,
@@ -1274,9 +1274,9 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
     {
         if (_variables.ContainsKey("TireSetsAvailable"))
         {
-            int sessionCount = ReadInt("TireSetsAvailable", baseOffset);
+            int setsAvailable = ReadInt("TireSetsAvailable", baseOffset);
             // 255 means unknown here and becomes -1. Any other value is kept, never below 0.
-            return sessionCount == 255 ? -1 : Math.Max(0, sessionCount);
+            return setsAvailable == 255 ? -1 : Math.Max(0, setsAvailable);
         }
 
         var counts = new[] { "LFTiresAvailable", "RFTiresAvailable", "LRTiresAvailable", "RRTiresAvailable" }
@@ -1336,10 +1336,10 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         {
             if (_playerCarIdx >= 0)
             {
-                var laps = ReadDoubleArray("CarIdxLapDistPct", baseOffset);
-                if (_playerCarIdx < laps.Length)
+                var carIdxLapDistPct = ReadDoubleArray("CarIdxLapDistPct", baseOffset);
+                if (_playerCarIdx < carIdxLapDistPct.Length)
                 {
-                    lapDistPct = laps[_playerCarIdx];
+                    lapDistPct = carIdxLapDistPct[_playerCarIdx];
                 }
             }
         }
