@@ -792,7 +792,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         // still update the previous pit-road state but add no stops.
         bool raceLike = sessionType.Contains("race", StringComparison.OrdinalIgnoreCase)
                         && sessionState >= 4;
-        bool soloPaceLike = IsSoloPaceSession(sessionType);
+        bool loneQualifying = IsLoneQualifyingSession(sessionType);
 
         var lapDistPcts = ReadDoubleArray("CarIdxLapDistPct", baseOffset);
         var positions = ReadIntArray("CarIdxPosition", baseOffset);
@@ -830,7 +830,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
             bool hasDriverInfo = _drivers.TryGetValue(idx, out var driver);
             // Admin / pace / TV-camera cars (no driver info) are ignored, and in
             // lone/solo qualifying only the player's own car is kept.
-            if (idx != _playerCarIdx && (!hasDriverInfo || soloPaceLike))
+            if (idx != _playerCarIdx && (!hasDriverInfo || loneQualifying))
             {
                 continue;
             }
@@ -1739,7 +1739,7 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
         return double.IsNaN(value) ? 0 : value * 180.0 / Math.PI;
     }
 
-    private static bool IsSoloPaceSession(string sessionType)
+    private static bool IsLoneQualifyingSession(string sessionType)
     {
         if (string.IsNullOrWhiteSpace(sessionType))
         {
