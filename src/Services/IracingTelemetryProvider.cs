@@ -1088,10 +1088,9 @@ public sealed class IracingTelemetryProvider : ITelemetryProvider, IDisposable
     private void LoadDrivers(string yaml)
     {
         _drivers.Clear();
-        string driversBlock = yaml;
         // Every "- CarIdx:" list item anywhere in the session info starts a block, including items
         // outside the driver list. A block with the same index overwrites an earlier one.
-        var parts = Regex.Split(driversBlock, @"(?m)^\s*-\s+CarIdx:\s*");
+        var parts = Regex.Split(yaml, @"(?m)^\s*-\s+CarIdx:\s*");
         foreach (string block in parts.Skip(1))
         {
             string[] lines = block.Split('\n');

@@ -539,7 +539,7 @@ public sealed class SessionRecorderService : IDisposable
             // hour; otherwise the largest in-lap clock value seen is used. Example: a boundary
             // value of 0 with samples peaking at 92.4 gives a lap time of 92.4.
             var lapTime = snapshotTime >= 5 && snapshotTime < 3600 ? snapshotTime : maxSampleTime;
-            var rec = new LapRecord
+            return new LapRecord
             {
                 LapNumber = LapNumber,
                 LapTime = lapTime,
@@ -560,7 +560,6 @@ public sealed class SessionRecorderService : IDisposable
                 Samples = _samples.Count,
                 Telemetry = _samples.ToList()
             };
-            return rec;
         }
     }
 }
