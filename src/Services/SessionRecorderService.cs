@@ -405,11 +405,11 @@ public sealed class SessionRecorderService : IDisposable
         if (laps.Count >= 2 && session.AverageLap > 0)
         {
             var variance = laps.Average(x => Math.Pow(x.LapTime - session.AverageLap, 2));
-            var abs = Math.Sqrt(variance);
+            var standardDeviation = Math.Sqrt(variance);
             // Consistency is 100 minus the standard deviation as a percentage of the average lap,
             // scaled by ten. Example: an average of 90 s with a standard deviation of 0.9 s gives
             // 100 - 10 = 90, and it is clamped to the range 0 to 100.
-            session.Consistency = Math.Clamp(100 - ((abs / session.AverageLap) * 1000.0), 0, 100);
+            session.Consistency = Math.Clamp(100 - ((standardDeviation / session.AverageLap) * 1000.0), 0, 100);
         }
         else session.Consistency = laps.Count == 1 ? 100 : 0;
     }
