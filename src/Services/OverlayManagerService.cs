@@ -122,12 +122,12 @@ public sealed class OverlayManagerService : IDisposable
             damagePlacement.Height = 325;
             _store.Save(Settings);
         }
-        if (Settings.Placements.TryGetValue("BlackBox", out var pitPlacement) &&
-            Math.Abs(pitPlacement.Width - 360) < 2 && Math.Abs(pitPlacement.Height - 250) < 2)
+        if (Settings.Placements.TryGetValue("BlackBox", out var blackBoxPlacement) &&
+            Math.Abs(blackBoxPlacement.Width - 360) < 2 && Math.Abs(blackBoxPlacement.Height - 250) < 2)
         {
-            pitPlacement.Top = Math.Max(0, pitPlacement.Top - 130);
-            pitPlacement.Width = 390;
-            pitPlacement.Height = 380;
+            blackBoxPlacement.Top = Math.Max(0, blackBoxPlacement.Top - 130);
+            blackBoxPlacement.Width = 390;
+            blackBoxPlacement.Height = 380;
             _store.Save(Settings);
         }
     }
