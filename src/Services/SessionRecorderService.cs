@@ -405,11 +405,11 @@ public sealed class SessionRecorderService : IDisposable
         if (laps.Count >= 2 && session.AverageLap > 0)
         {
             var variance = laps.Average(x => Math.Pow(x.LapTime - session.AverageLap, 2));
-            var abs = Math.Sqrt(variance);
+            var standardDeviation = Math.Sqrt(variance);
             // Consistency is 100 minus the standard deviation as a percentage of the average lap,
             // scaled by ten. Example: an average of 90 s with a standard deviation of 0.9 s gives
             // 100 - 10 = 90, and it is clamped to the range 0 to 100.
-            session.Consistency = Math.Clamp(100 - ((abs / session.AverageLap) * 1000.0), 0, 100);
+            session.Consistency = Math.Clamp(100 - ((standardDeviation / session.AverageLap) * 1000.0), 0, 100);
         }
         else session.Consistency = laps.Count == 1 ? 100 : 0;
     }
@@ -539,7 +539,7 @@ public sealed class SessionRecorderService : IDisposable
             // hour; otherwise the largest in-lap clock value seen is used. Example: a boundary
             // value of 0 with samples peaking at 92.4 gives a lap time of 92.4.
             var lapTime = snapshotTime >= 5 && snapshotTime < 3600 ? snapshotTime : maxSampleTime;
-            var rec = new LapRecord
+            return new LapRecord
             {
                 LapNumber = LapNumber,
                 LapTime = lapTime,
@@ -560,7 +560,6 @@ public sealed class SessionRecorderService : IDisposable
                 Samples = _samples.Count,
                 Telemetry = _samples.ToList()
             };
-            return rec;
         }
     }
 }
