@@ -370,15 +370,15 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
 
     private void DrawInputs(DrawingContext dc, OverlayLiveViewModel vm)
     {
-        var midX = 14;
+        var leftEdge = 14;
         var rightEdge = ActualWidth - 14;
         var barWidth = Math.Max(28, ActualWidth - 82);
-        Text(dc, "THROTTLE", 8.8, Muted, midX, 43, FontWeights.SemiBold);
-        Bar(dc, midX, 58, barWidth, 7, vm.Throttle, Orange);
+        Text(dc, "THROTTLE", 8.8, Muted, leftEdge, 43, FontWeights.SemiBold);
+        Bar(dc, leftEdge, 58, barWidth, 7, vm.Throttle, Orange);
         Right(dc, $"{vm.Throttle:0}%", 13, White, rightEdge, 51, FontWeights.Bold);
 
-        Text(dc, "BRAKE", 8.8, Muted, midX, 80, FontWeights.SemiBold);
-        Bar(dc, midX, 95, barWidth, 7, vm.Brake, Red);
+        Text(dc, "BRAKE", 8.8, Muted, leftEdge, 80, FontWeights.SemiBold);
+        Bar(dc, leftEdge, 95, barWidth, 7, vm.Brake, Red);
         Right(dc, $"{vm.Brake:0}%", 13, White, rightEdge, 88, FontWeights.Bold);
 
         var footerTop = Math.Min(122, ActualHeight - 52);
@@ -398,12 +398,12 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
         Right(dc, "SHIFT", 8.5, Muted, ActualWidth - 16, top + 31, FontWeights.SemiBold);
 
         const double x = 105;
-        var trackWidth = ActualWidth - 96;
-        if (trackWidth <= x) return;
+        var trackRight = ActualWidth - 96;
+        if (trackRight <= x) return;
         const int segments = 12;
         // Twelve shift lights share the space between x = 105 and ActualWidth − 96. Example: width
-        // 400 gives a 304-wide track and 199 left after x, so each light gets about 16.6 px.
-        var segmentTrackWidth = (trackWidth - x) / segments;
+        // 400 ends the track at 304, leaving 199 after x, so each light gets about 16.6 px.
+        var segmentTrackWidth = (trackRight - x) / segments;
         // Falls back to 4800–7200 when the view model has no shift range. The last-shift value is
         // used only if it is above the first.
         var shiftMin = vm.FirstShiftRpm > 0 ? vm.FirstShiftRpm : 4800;
@@ -424,7 +424,7 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
 
     private void DrawSpeedometer(DrawingContext dc, OverlayLiveViewModel vm)
     {
-        var CenterX = ActualWidth / 2;
+        var centerX = ActualWidth / 2;
         const double top = 39;
         var isForward = !string.Equals(vm.Gear, "N", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(vm.Gear, "R", StringComparison.OrdinalIgnoreCase);
@@ -444,17 +444,17 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
         Right(dc, Safe(vm.Speed, "0"), 39, White, ActualWidth - 16, top, FontWeights.Bold);
         Right(dc, vm.SpeedUnitLabel, 7.8, Muted, ActualWidth - 18, top + 43, FontWeights.SemiBold);
 
-        var bar = Math.Max(62, ActualWidth * .25);
+        var barLeft = Math.Max(62, ActualWidth * .25);
         var barRight = Math.Min(ActualWidth - 62, ActualWidth * .75);
         const double barY = 92;
-        dc.DrawRoundedRectangle(Faint, null, new Rect(bar, barY, Math.Max(20, barRight - bar), 4), 2, 2);
+        dc.DrawRoundedRectangle(Faint, null, new Rect(barLeft, barY, Math.Max(20, barRight - barLeft), 4), 2, 2);
         // The bar scale is at least 8500 rpm, or 18% above the shift point when that is higher.
         // Example: shift 9000 gives 10620, so shift sits near 85% of the bar.
         var displayMax = shiftRpm > 0 ? Math.Max(8500, shiftRpm * 1.18) : 8500;
         var ratio = Math.Clamp(vm.RpmValue / displayMax, 0, 1);
         var rpmBrush = vm.RpmValue >= shiftRpm && shiftRpm > 0 ? Red : vm.RpmValue >= firstShiftRpm && firstShiftRpm > 0 ? Yellow : Orange;
-        dc.DrawRoundedRectangle(rpmBrush, null, new Rect(bar, barY, Math.Max(0, (barRight - bar) * ratio), 4), 2, 2);
-        Center(dc, $"{Safe(vm.Rpm, "0")} RPM", 9.2, Soft, CenterX, barY - 16, FontWeights.SemiBold);
+        dc.DrawRoundedRectangle(rpmBrush, null, new Rect(barLeft, barY, Math.Max(0, (barRight - barLeft) * ratio), 4), 2, 2);
+        Center(dc, $"{Safe(vm.Rpm, "0")} RPM", 9.2, Soft, centerX, barY - 16, FontWeights.SemiBold);
 
         // Compact telemetry trace area. It labels the channels being used:
         // throttle, brake, clutch, steering angle.
@@ -537,10 +537,10 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
 
     private void DrawSteering(DrawingContext dc, OverlayLiveViewModel vm)
     {
-        const double centerY = 43;
-        Text(dc, Safe(vm.SteeringText, "0°"), 28, White, 15, centerY, FontWeights.Bold);
-        Right(dc, $"±{vm.SteeringRangeDegrees:0}° RANGE", 8.0, Muted, ActualWidth - 15, centerY + 9, FontWeights.SemiBold);
-        Text(dc, "ANGLE", 8.5, Muted, 16, centerY + 32, FontWeights.SemiBold);
+        const double top = 43;
+        Text(dc, Safe(vm.SteeringText, "0°"), 28, White, 15, top, FontWeights.Bold);
+        Right(dc, $"±{vm.SteeringRangeDegrees:0}° RANGE", 8.0, Muted, ActualWidth - 15, top + 9, FontWeights.SemiBold);
+        Text(dc, "ANGLE", 8.5, Muted, 16, top + 32, FontWeights.SemiBold);
 
         var left = Math.Max(92, ActualWidth * .34);
         var right = ActualWidth - 18;
@@ -648,13 +648,13 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
 
         var light = new Rect(12, 39, 82, Math.Max(42, ActualHeight - 49));
         dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(225, 4, 5, 6)), new Pen(new SolidColorBrush(Color.FromArgb(125, 95, 101, 108)), .8), light, 8, 8);
-        var top = light.Top + light.Height / 2;
+        var centerY = light.Top + light.Height / 2;
         foreach (var x in new[] { light.Left + 19, light.Left + 41, light.Left + 63 })
         {
-            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(240, 18, 20, 22)), new Pen(new SolidColorBrush(Color.FromArgb(175, 100, 106, 112)), .7), new Point(x, top), 8.6, 8.6);
-            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb((byte)(82 * flash), activeColour.R, activeColour.G, activeColour.B)), null, new Point(x, top), 7.2, 7.2);
-            dc.DrawEllipse(activeDot, null, new Point(x, top), 5.5, 5.5);
-            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)), null, new Point(x - 1.8, top - 2), 1.25, 1.25);
+            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(240, 18, 20, 22)), new Pen(new SolidColorBrush(Color.FromArgb(175, 100, 106, 112)), .7), new Point(x, centerY), 8.6, 8.6);
+            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb((byte)(82 * flash), activeColour.R, activeColour.G, activeColour.B)), null, new Point(x, centerY), 7.2, 7.2);
+            dc.DrawEllipse(activeDot, null, new Point(x, centerY), 5.5, 5.5);
+            dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)), null, new Point(x - 1.8, centerY - 2), 1.25, 1.25);
         }
 
         Text(dc, flag, Math.Clamp(ActualHeight * .19, 15, 21), White, 104, 43, FontWeights.Bold, ActualWidth - 116);
@@ -766,15 +766,15 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
                 Right(dc, "CLEAR", 8.5, Faint, ActualWidth - 12, y + 5, FontWeights.SemiBold);
                 continue;
             }
-            var hydrated = row.Car;
-            var lapState = RelativeLapState(hydrated, player);
+            var car = row.Car;
+            var lapState = RelativeLapState(car, player);
             var gapBrush = lapState > 0 ? Red : lapState < 0 ? Blue : row.IsPlayer ? Orange : White;
             var lapText = lapState > 0 ? $"+{lapState}L" : lapState < 0 ? $"{lapState}L" : "";
             var lapColour = lapState > 0 ? Red : lapState < 0 ? Blue : Soft;
             Text(dc, row.Side, 6.7, row.IsPlayer ? Orange : Muted, 12, y + 3, FontWeights.Bold, 42);
 
-            var numberSr = string.IsNullOrWhiteSpace(hydrated.CarNumber) ? "" : $"#{hydrated.CarNumber} ";
-            var driver = row.IsPlayer ? "YOU" : numberSr + ShortName(hydrated.DriverName);
+            var number = string.IsNullOrWhiteSpace(car.CarNumber) ? "" : $"#{car.CarNumber} ";
+            var driver = row.IsPlayer ? "YOU" : number + ShortName(car.DriverName);
             var rightReserved = row.IsPlayer ? 58 : 74;
             if (!string.IsNullOrWhiteSpace(lapText)) rightReserved += 34;
             Text(dc, driver, 9.3, row.IsPlayer ? Orange : White, 54, y + 3, FontWeights.SemiBold, Math.Max(62, ActualWidth - 64 - rightReserved));
@@ -782,7 +782,7 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
             if (row.IsPlayer)
                 Right(dc, "0.00s", 9.8, Orange, ActualWidth - 11, y + 3, FontWeights.Bold);
             else
-                Right(dc, hydrated.GapSeconds.ToString("+0.00;-0.00;0.00") + "s", 9.8, gapBrush, ActualWidth - 11, y + 3, FontWeights.Bold);
+                Right(dc, car.GapSeconds.ToString("+0.00;-0.00;0.00") + "s", 9.8, gapBrush, ActualWidth - 11, y + 3, FontWeights.Bold);
         }
     }
 
@@ -816,11 +816,11 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
         dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(55, 190, 195, 200)), .6), new Point(playerX, centerY - diameter), new Point(playerX, centerY + diameter));
         dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(55, 190, 195, 200)), .6), new Point(playerX - diameter, centerY), new Point(playerX + diameter, centerY));
         var playerCar = new StreamGeometry();
-        using (var mapContext = playerCar.Open())
+        using (var context = playerCar.Open())
         {
-            mapContext.BeginFigure(new Point(playerX - 5, centerY + 7), true, true);
-            mapContext.LineTo(new Point(playerX, centerY - 8), true, false);
-            mapContext.LineTo(new Point(playerX + 5, centerY + 7), true, false);
+            context.BeginFigure(new Point(playerX - 5, centerY + 7), true, true);
+            context.LineTo(new Point(playerX, centerY - 8), true, false);
+            context.LineTo(new Point(playerX + 5, centerY + 7), true, false);
         }
         playerCar.Freeze();
         dc.DrawGeometry(White, null, playerCar);
@@ -973,10 +973,10 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
         var values = all.Where(x => x.Key != "dcBrakeBias").ToList();
 
         const double rowTop = 82;
-        var rowBottom = Math.Max(0, ActualHeight - rowTop - 21);
+        var rowsHeight = Math.Max(0, ActualHeight - rowTop - 21);
         // Rows are 24 px each. Those that do not fit are counted in the "+N MORE" footer instead
         // of being drawn off-panel.
-        var maxRows = Math.Min(values.Count, (int)(rowBottom / 24));
+        var maxRows = Math.Min(values.Count, (int)(rowsHeight / 24));
         for (var i = 0; i < maxRows; i++)
         {
             var value = values[i];
@@ -1329,9 +1329,9 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
 
     private FormattedText MakeTextFitted(string value, double size, Brush brush, FontWeight weight, double maxWidth, double maxHeight)
     {
-        var fixedSize = MakeText(value, size, brush, weight);
-        var fixedWidth = Math.Max(1, fixedSize.WidthIncludingTrailingWhitespace);
-        var fixedHeight = Math.Max(1, fixedSize.Height);
+        var text = MakeText(value, size, brush, weight);
+        var fixedWidth = Math.Max(1, text.WidthIncludingTrailingWhitespace);
+        var fixedHeight = Math.Max(1, text.Height);
         // Shrink factor is the tighter of width and height fit, never above 1, so text only ever
         // shrinks. Example: a 120-wide run in a 90-wide slot gives fit 0.75, and the font becomes
         // size × TextScale × 0.75, floored at 5.
@@ -1339,8 +1339,8 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
         // When the text already fits, the size set by MakeText, which already includes TextScale,
         // is kept unchanged.
         if (fit < .999)
-            fixedSize.SetFontSize(Math.Max(5, size * TextScale * fit));
-        return fixedSize;
+            text.SetFontSize(Math.Max(5, size * TextScale * fit));
+        return text;
     }
 
     private FormattedText MakeText(string value, double size, Brush brush, FontWeight weight)
