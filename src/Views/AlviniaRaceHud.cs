@@ -1099,7 +1099,7 @@ internal sealed class AlviniaRaceHud : FrameworkElement, IOverlayTextScalable
     {
         var imageWidth = Math.Max(90, Math.Min(185, ActualWidth * .40 - 18));
         var availableHeight = Math.Max(100, ActualHeight - 106);
-        if (DamageWireframeCatalog.TryGetVerifiedCar(carId, carPath, out var image))
+        if (DamageWireframeCatalog.TryGetWireframe(carId, carPath, out var image))
         {
             var scale = Math.Min(imageWidth / Math.Max(1, image.PixelWidth), availableHeight / Math.Max(1, image.PixelHeight));
             var width = image.PixelWidth * scale;
