@@ -232,14 +232,14 @@ namespace SelreFen.Views
                 total += len;
             }
             // A path of zero length gives the first point rather than dividing by zero.
-            if (total <= 1e-9) return points[0];
+            if (total <= Eps) return points[0];
             double target = pct * total;
             double walked = 0;
             for (int i = 0; i < segmentLen.Length; i++)
             {
                 double len = segmentLen[i];
                 // Zero-length segments are skipped so t never divides by zero.
-                if (walked + len >= target && len > 1e-9)
+                if (walked + len >= target && len > Eps)
                 {
                     double t = (target - walked) / len;
                     return new Point(points[i].X + (points[i + 1].X - points[i].X) * t,
@@ -499,7 +499,7 @@ private void DrawCars(DrawingContext dc, TrackMapViewModel vm, Func<double, Poin
             else { a = points[index]; b = points[Math.Min(points.Count - 1, index + 1)]; x0 = a.Bucket; x1 = b.Bucket; }
             // The span floor keeps duplicate buckets from dividing by zero; t is clamped so the
             // result stays on the segment.
-            double span = Math.Max(1e-9, x1 - x0); double t = Math.Clamp((bucket - x0) / span, 0, 1);
+            double span = Math.Max(Eps, x1 - x0); double t = Math.Clamp((bucket - x0) / span, 0, 1);
             return new Point(a.Point.X + (b.Point.X - a.Point.X) * t, a.Point.Y + (b.Point.Y - a.Point.Y) * t);
         }
 
