@@ -377,7 +377,7 @@ namespace SelreFen.Views
                 // In reverse mode official position runs shift/96 minus i/96, so learned lap order
                 // walks the official path backwards; forward mode maps bucket i to (i + shift)/96.
                 // Example: shift 10, i 3 gives 13/96 forward and 7/96 reversed.
-                double F(int i) { double value = Wrap01((i + shift) / (double)Buckets); return rev ? Wrap01(shift / (double)Buckets - i / (double)Buckets) : value; }
+                double F(int i) => rev ? Wrap01(shift / (double)Buckets - i / (double)Buckets) : Wrap01((i + shift) / (double)Buckets);
                 double err = 0;
                 for (int i = 0; i < Buckets; i++)
                 {
@@ -428,8 +428,8 @@ private void DrawCars(DrawingContext dc, TrackMapViewModel vm, Func<double, Poin
                 double r = car.Position > 0 ? 7.1 : 4.8;
                 bool transmitting = car.CarIdx >= 0 && car.CarIdx == vm.RadioTransmitCarIdx;
                 if (transmitting) DrawRadioTransmitRing(dc, p, r);
-                var fill = transmitting ? (Brush)RadioGreen : new SolidColorBrush(Color.FromArgb(248, 20, 23, 26));
-                var edge = transmitting ? (Brush)RadioGreen : White;
+                var fill = transmitting ? RadioGreen : new SolidColorBrush(Color.FromArgb(248, 20, 23, 26));
+                var edge = transmitting ? RadioGreen : White;
                 dc.DrawEllipse(fill, new Pen(edge, transmitting ? 1.9 : 1.45), p, r, r);
                 if (car.Position > 0)
                 {
