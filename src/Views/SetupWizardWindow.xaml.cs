@@ -240,9 +240,9 @@ public partial class SetupWizardWindow : Window
     {
         // Anything other than Oval or Road, including no answer, is named "Mixed". Likewise any
         // density other than Minimal or Full is named "Balanced".
-        string d = OvalRadio.IsChecked == true ? "Oval" : RoadRadio.IsChecked == true ? "Road" : "Mixed";
-        string f = MinimalRadio.IsChecked == true ? "Minimal" : FullRadio.IsChecked == true ? "Full" : "Balanced";
-        return $"Alvinia {d} {f}";
+        string discipline = OvalRadio.IsChecked == true ? "Oval" : RoadRadio.IsChecked == true ? "Road" : "Mixed";
+        string density = MinimalRadio.IsChecked == true ? "Minimal" : FullRadio.IsChecked == true ? "Full" : "Balanced";
+        return $"Alvinia {discipline} {density}";
     }
 
     private void BuildSummary()
@@ -252,14 +252,14 @@ public partial class SetupWizardWindow : Window
         var preview = new OverlayLayoutSettings();
         ApplyOverlayPreset(preview);
 
-        string disc = OvalRadio.IsChecked == true ? "Oval / Dirt Oval" : RoadRadio.IsChecked == true ? "Road / Sports Car / Formula" : "Mixed disciplines";
+        string disciplineLabel = OvalRadio.IsChecked == true ? "Oval / Dirt Oval" : RoadRadio.IsChecked == true ? "Road / Sports Car / Formula" : "Mixed disciplines";
         string focusLabel = PaceRadio.IsChecked == true ? "Pace" : StrategyRadio.IsChecked == true ? "Strategy" : RacecraftRadio.IsChecked == true ? "Racecraft" : "Balanced";
         string densityLabel = MinimalRadio.IsChecked == true ? "Minimal" : FullRadio.IsChecked == true ? "Full" : "Balanced";
 
         string units = MetricRadio.IsChecked == true ? "Metric (KPH, liters, °C)" : "Imperial (MPH, gallons, °F)";
         string show  = AutoShowCheck.IsChecked == true ? "Overlays will follow your in-car / out-of-car state" : "You'll show overlays manually";
 
-        SummaryText.Text = $"{disc} · {focusLabel} focus · {densityLabel} HUD\n{units} · {show}.";
+        SummaryText.Text = $"{disciplineLabel} · {focusLabel} focus · {densityLabel} HUD\n{units} · {show}.";
 
         // A quick "what you walked away with" line so new users see concrete consequences
         // of their picks — which widgets just turned on, without digging through a list.
