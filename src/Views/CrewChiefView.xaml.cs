@@ -129,8 +129,7 @@ public partial class CrewChiefView : UserControl
             return;
         }
 
-        var prefix = ModifierPrefix();
-        SetPttBinding(prefix + button);
+        SetPttBinding(ModifierPrefix() + button);
         EndPttCapture();
         e.Handled = true;
     }
@@ -153,9 +152,8 @@ public partial class CrewChiefView : UserControl
 
     private static string BuildKeyboardBinding(Key key)
     {
-        var keyName = KeyName(key);
         // Modifiers come from the live keyboard state, e.g. Ctrl+Shift+P gives "CTRL+SHIFT+P".
-        return ModifierPrefix() + keyName;
+        return ModifierPrefix() + KeyName(key);
     }
 
     private static bool IsModifierKey(Key key)

@@ -98,10 +98,9 @@ public partial class SetupWizardWindow : Window
         s.FirstRunSetupVersion  = _setupVersion;
         _settings.Save();
 
-        var ol = _overlays.Settings;
         // Flags must be set before ApplyEnabled, which opens overlays based on the flags as they
         // stand.
-        ApplyOverlayPreset(ol);
+        ApplyOverlayPreset(_overlays.Settings);
         // These values come from app settings and are passed to the manager after the preset,
         // which writes its own Opacity and scale fields.
         _overlays.SetOpacity(s.OverlayOpacity);
