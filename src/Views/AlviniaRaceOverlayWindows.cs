@@ -87,7 +87,7 @@ namespace SelreFen.Views
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             });
-            var lap = new TextBlock
+            var liveLine = new TextBlock
             {
                 Text = "LIVE LINE",
                 Foreground = new SolidColorBrush(Color.FromRgb(255, 85, 0)),
@@ -96,8 +96,8 @@ namespace SelreFen.Views
                 FontWeight = FontWeights.Bold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(lap, 1);
-            footer.Children.Add(lap);
+            Grid.SetColumn(liveLine, 1);
+            footer.Children.Add(liveLine);
         }
     }
 

@@ -29,7 +29,7 @@ public partial class SessionDetailWindow : Window
         if (string.IsNullOrWhiteSpace(safeName))
             safeName = "iRacing-Session";
 
-        var panel = new SaveFileDialog
+        var dialog = new SaveFileDialog
         {
             Title = "Export Alvinia session data",
             Filter = "Alvinia Session Export (*.zip)|*.zip",
@@ -39,13 +39,13 @@ public partial class SessionDetailWindow : Window
         };
 
         // ShowDialog returns a nullable bool, so both cancel (false) and null skip the export.
-        if (panel.ShowDialog(this) != true)
+        if (dialog.ShowDialog(this) != true)
             return;
 
         // Any export failure is logged and shown instead of escaping the click handler.
         try
         {
-            SessionExportService.ExportZip(detail.Session, panel.FileName);
+            SessionExportService.ExportZip(detail.Session, dialog.FileName);
             MessageBox.Show(
                 "Session exported successfully.\n\nThe ZIP contains the complete session JSON, lap data CSV, and every raw telemetry sample PRT recorded.",
                 "SelreFen",

@@ -164,27 +164,27 @@ public sealed class SessionTelemetryChart : FrameworkElement
         min -= pad;
         max += pad;
 
-        var list = new List<Point>(laps.Count);
+        var points = new List<Point>(laps.Count);
         for (var i = 0; i < laps.Count; i++)
         {
             // A single lap is centred; otherwise laps are spread evenly from the left edge to the
             // right edge.
             var x = laps.Count == 1 ? plot.Left + plot.Width / 2 : plot.Left + plot.Width * i / (laps.Count - 1.0);
-            list.Add(new Point(x, ScaleY(laps[i].LapTime, min, max, plot)));
+            points.Add(new Point(x, ScaleY(laps[i].LapTime, min, max, plot)));
         }
 
-        DrawPolyline(dc, list, OrangeBrush, 2.1);
+        DrawPolyline(dc, points, OrangeBrush, 2.1);
         var bestTime = laps.Min(x => x.LapTime);
         for (var i = 0; i < laps.Count; i++)
         {
             // The 0.5 ms tolerance marks every lap that ties the best time, not only the first
             // one.
             var best = Math.Abs(laps[i].LapTime - bestTime) < 0.0005;
-            dc.DrawEllipse(best ? GreenBrush : OrangeBrush, null, list[i], best ? 4 : 2.8, best ? 4 : 2.8);
+            dc.DrawEllipse(best ? GreenBrush : OrangeBrush, null, points[i], best ? 4 : 2.8, best ? 4 : 2.8);
             // With more than 14 laps only the first, last and best laps get labels, so the labels
             // do not overlap.
             if (laps.Count <= 14 || i == 0 || i == laps.Count - 1 || best)
-                DrawText(dc, $"L{laps[i].LapNumber}", 7, MutedBrush, list[i].X - 7, plot.Bottom + 1, FontWeights.SemiBold);
+                DrawText(dc, $"L{laps[i].LapNumber}", 7, MutedBrush, points[i].X - 7, plot.Bottom + 1, FontWeights.SemiBold);
         }
 
         DrawRight(dc, "BEST " + FormatLap(bestTime), 8, GreenBrush, plot.Right, plot.Bottom - 12, FontWeights.Bold);

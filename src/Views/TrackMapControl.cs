@@ -338,7 +338,7 @@ namespace SelreFen.Views
             dc.DrawGeometry(null, PartialTop, g);
         }
 
-        private static void DrawStartFinish(DrawingContext dc, Point q) => dc.DrawEllipse(Orange, new Pen(White, 1.25), q, StartFinishRadius, StartFinishRadius);
+        private static void DrawStartFinish(DrawingContext dc, Point point) => dc.DrawEllipse(Orange, new Pen(White, 1.25), point, StartFinishRadius, StartFinishRadius);
         private static void DrawStartFinish(DrawingContext dc, IReadOnlyList<LapMapPoint> points)
         {
             if (points.Count < 2) return;
