@@ -232,14 +232,14 @@ namespace SelreFen.Views
                 total += len;
             }
             // A path of zero length gives the first point rather than dividing by zero.
-            if (total <= 1e-9) return points[0];
+            if (total <= Eps) return points[0];
             double target = pct * total;
             double walked = 0;
             for (int i = 0; i < segmentLen.Length; i++)
             {
                 double len = segmentLen[i];
                 // Zero-length segments are skipped so t never divides by zero.
-                if (walked + len >= target && len > 1e-9)
+                if (walked + len >= target && len > Eps)
                 {
                     double t = (target - walked) / len;
                     return new Point(points[i].X + (points[i + 1].X - points[i].X) * t,
@@ -338,7 +338,7 @@ namespace SelreFen.Views
             dc.DrawGeometry(null, PartialTop, g);
         }
 
-        private static void DrawStartFinish(DrawingContext dc, Point q) => dc.DrawEllipse(Orange, new Pen(White, 1.25), q, StartFinishRadius, StartFinishRadius);
+        private static void DrawStartFinish(DrawingContext dc, Point point) => dc.DrawEllipse(Orange, new Pen(White, 1.25), point, StartFinishRadius, StartFinishRadius);
         private static void DrawStartFinish(DrawingContext dc, IReadOnlyList<LapMapPoint> points)
         {
             if (points.Count < 2) return;
@@ -377,7 +377,7 @@ namespace SelreFen.Views
                 // In reverse mode official position runs shift/96 minus i/96, so learned lap order
                 // walks the official path backwards; forward mode maps bucket i to (i + shift)/96.
                 // Example: shift 10, i 3 gives 13/96 forward and 7/96 reversed.
-                double F(int i) { double value = Wrap01((i + shift) / (double)Buckets); return rev ? Wrap01(shift / (double)Buckets - i / (double)Buckets) : value; }
+                double F(int i) => rev ? Wrap01(shift / (double)Buckets - i / (double)Buckets) : Wrap01((i + shift) / (double)Buckets);
                 double err = 0;
                 for (int i = 0; i < Buckets; i++)
                 {
@@ -428,8 +428,8 @@ private void DrawCars(DrawingContext dc, TrackMapViewModel vm, Func<double, Poin
                 double r = car.Position > 0 ? 7.1 : 4.8;
                 bool transmitting = car.CarIdx >= 0 && car.CarIdx == vm.RadioTransmitCarIdx;
                 if (transmitting) DrawRadioTransmitRing(dc, p, r);
-                var fill = transmitting ? (Brush)RadioGreen : new SolidColorBrush(Color.FromArgb(248, 20, 23, 26));
-                var edge = transmitting ? (Brush)RadioGreen : White;
+                var fill = transmitting ? RadioGreen : new SolidColorBrush(Color.FromArgb(248, 20, 23, 26));
+                var edge = transmitting ? RadioGreen : White;
                 dc.DrawEllipse(fill, new Pen(edge, transmitting ? 1.9 : 1.45), p, r, r);
                 if (car.Position > 0)
                 {
@@ -499,7 +499,7 @@ private void DrawCars(DrawingContext dc, TrackMapViewModel vm, Func<double, Poin
             else { a = points[index]; b = points[Math.Min(points.Count - 1, index + 1)]; x0 = a.Bucket; x1 = b.Bucket; }
             // The span floor keeps duplicate buckets from dividing by zero; t is clamped so the
             // result stays on the segment.
-            double span = Math.Max(1e-9, x1 - x0); double t = Math.Clamp((bucket - x0) / span, 0, 1);
+            double span = Math.Max(Eps, x1 - x0); double t = Math.Clamp((bucket - x0) / span, 0, 1);
             return new Point(a.Point.X + (b.Point.X - a.Point.X) * t, a.Point.Y + (b.Point.Y - a.Point.Y) * t);
         }
 
