@@ -197,10 +197,9 @@ public sealed class RaceCenterLinkService
         var token = LoadToken();
         if (string.IsNullOrWhiteSpace(token))
             throw new InvalidOperationException("Connect Race Center first.");
-        var request = new HttpRequestMessage(method, path)
+        return new HttpRequestMessage(method, path)
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) }
         };
-        return request;
     }
 }
