@@ -46,7 +46,7 @@ public sealed class OverlayLayoutLibraryService
         if (!File.Exists(path)) return null;
         // Reads at most 262144 bytes; any read or parse failure is reported as null, the same as a
         // missing preset.
-        try { return JsonSerializer.Deserialize<OverlayLayoutSettings>(SecurityPolicy.ReadTextFile(path, 262144)!, _json); }
+        try { return JsonSerializer.Deserialize<OverlayLayoutSettings>(SecurityPolicy.ReadTextFile(path, 262144), _json); }
         catch { return null; }
     }
     public void Delete(string name)

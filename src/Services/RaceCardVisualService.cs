@@ -26,7 +26,7 @@ public sealed class RaceCardVisualService
             // Any read or parse failure falls back to empty settings, so a corrupt or oversized
             // file loses saved visuals instead of blocking startup.
             _visuals = File.Exists(_settingsFile)
-                ? JsonSerializer.Deserialize<RaceCardVisuals>(SecurityPolicy.ReadTextFile(_settingsFile, 262144), (JsonSerializerOptions?)null) ?? new()
+                ? JsonSerializer.Deserialize<RaceCardVisuals>(SecurityPolicy.ReadTextFile(_settingsFile, 262144)) ?? new()
                 : new();
         }
         catch { _visuals = new(); }

@@ -118,7 +118,7 @@ public static class TireDegradationAnalysisService
     private static double RegressionSlope(IReadOnlyList<LapRecord> laps)
     {
         if (laps.Count < 2) return 0d;
-        double meanX = laps.Average(x => (double)x.LapNumber);
+        double meanX = laps.Average(x => x.LapNumber);
         double meanY = laps.Average(x => x.LapTime);
         double numerator = laps.Sum(x => (x.LapNumber - meanX) * (x.LapTime - meanY));
         double denominator = laps.Sum(x => Math.Pow(x.LapNumber - meanX, 2d));
