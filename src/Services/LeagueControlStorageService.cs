@@ -48,8 +48,8 @@ public sealed class LeagueControlStorageService
                 // Events are stored sorted by round, then date, and capped at 500 after sorting,
                 // so the highest rounds are the ones dropped.
                 profile.Events=profile.Events.OrderBy(x=>x.RoundNumber).ThenBy(x=>x.EventDateLocal).Take(500).ToList();
-                foreach(var league in profile.Events)
-                    league.Results=league.Results.Take(1000).ToList();
+                foreach(var leagueEvent in profile.Events)
+                    leagueEvent.Results=leagueEvent.Results.Take(1000).ToList();
                 // Keeps the 5000 newest incidents by creation time, then re-sorts them oldest
                 // first so the stored order stays chronological.
                 profile.Incidents=profile.Incidents.OrderByDescending(x=>x.CreatedLocal).Take(5000).OrderBy(x=>x.CreatedLocal).ToList();
@@ -66,16 +66,16 @@ public sealed class LeagueControlStorageService
         var path=NewExportPath(profile,"incidents"); var eventNames=profile.Events.ToDictionary(x=>x.Id,x=>x.DisplayName);
         var sb=new StringBuilder();
         sb.AppendLine("Created,Event,Lap,Drivers,Category,Severity,Summary,VideoTime,Status,Penalty,PointsDeduction,Steward,Rationale,RulingRevisionCount");
-        foreach(var i in profile.Incidents.OrderBy(x=>x.CreatedLocal))
+        foreach(var incident in profile.Incidents.OrderBy(x=>x.CreatedLocal))
         {
             // Incidents with no event, or an event not in this profile, get an empty event name.
-            eventNames.TryGetValue(i.EventId??Guid.Empty,out var eventName);
-            sb.Append(Csv(i.CreatedLocal.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture))).Append(',')
-              .Append(Csv(eventName??"")).Append(',').Append(i.Lap.ToString(CultureInfo.InvariantCulture)).Append(',')
-              .Append(Csv(i.Drivers)).Append(',').Append(Csv(i.Category)).Append(',').Append(Csv(i.Severity)).Append(',')
-              .Append(Csv(i.Summary)).Append(',').Append(Csv(i.VideoTime)).Append(',').Append(Csv(i.Status)).Append(',')
-              .Append(Csv(i.Penalty)).Append(',').Append(i.PointsDeduction.ToString(CultureInfo.InvariantCulture)).Append(',')
-              .Append(Csv(i.Steward)).Append(',').Append(Csv(i.Rationale)).Append(',').Append(i.RulingHistory.Count.ToString(CultureInfo.InvariantCulture)).AppendLine();
+            eventNames.TryGetValue(incident.EventId??Guid.Empty,out var eventName);
+            sb.Append(Csv(incident.CreatedLocal.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture))).Append(',')
+              .Append(Csv(eventName??"")).Append(',').Append(incident.Lap.ToString(CultureInfo.InvariantCulture)).Append(',')
+              .Append(Csv(incident.Drivers)).Append(',').Append(Csv(incident.Category)).Append(',').Append(Csv(incident.Severity)).Append(',')
+              .Append(Csv(incident.Summary)).Append(',').Append(Csv(incident.VideoTime)).Append(',').Append(Csv(incident.Status)).Append(',')
+              .Append(Csv(incident.Penalty)).Append(',').Append(incident.PointsDeduction.ToString(CultureInfo.InvariantCulture)).Append(',')
+              .Append(Csv(incident.Steward)).Append(',').Append(Csv(incident.Rationale)).Append(',').Append(incident.RulingHistory.Count.ToString(CultureInfo.InvariantCulture)).AppendLine();
         }
         SecurityPolicy.AtomicWriteText(path,sb.ToString());return path;
     }
@@ -125,10 +125,10 @@ public sealed class LeagueControlStorageService
             foreach(var i in p.Incidents) i.RulingHistory??=[];
         }
     }
-    private static string FormatLap(double s)
+    private static string FormatLap(double seconds)
     {
-        if(s<=0) return string.Empty;
-        var t=TimeSpan.FromSeconds(s);
+        if(seconds<=0) return string.Empty;
+        var t=TimeSpan.FromSeconds(seconds);
         // Minutes are not wrapped at an hour, e.g. 3725.5 seconds gives "62:05.500".
         return $"{(int)t.TotalMinutes}:{t.Seconds:00}.{t.Milliseconds:000}";
     }
@@ -139,8 +139,8 @@ public sealed class LeagueControlStorageService
     private static string Csv(string? value)=>"\""+(value??string.Empty).Replace("\"","\"\"")+"\"";
     private static string SafeFilePart(string? value)
     {
-        var v=string.IsNullOrWhiteSpace(value)?"league":value.Trim();
-        var clean=new string(v.Select(c=>Path.GetInvalidFileNameChars().Contains(c)?'-':c).ToArray());
+        var part=string.IsNullOrWhiteSpace(value)?"league":value.Trim();
+        var clean=new string(part.Select(c=>Path.GetInvalidFileNameChars().Contains(c)?'-':c).ToArray());
         // Runs of spaces collapse into single hyphens, e.g. "Spring  Cup 2" becomes
         // "Spring-Cup-2".
         clean=string.Join('-',clean.Split(' ',StringSplitOptions.RemoveEmptyEntries));
