@@ -95,8 +95,8 @@ public sealed class DriverDnaSessionMemoryService : IDriverDnaCoachingProvider
     }
     private IEnumerable<SessionRecord> MatchingSessions(string track, string car, Guid? excludeId = null)
     {
-        var t = Normalize(track); var c = Normalize(car);
-        return _sessions.Where(x => (!excludeId.HasValue || x.Id != excludeId.Value) && Normalize(x.Track) == t && Normalize(x.Car) == c);
+        var trackKey = Normalize(track); var carKey = Normalize(car);
+        return _sessions.Where(x => (!excludeId.HasValue || x.Id != excludeId.Value) && Normalize(x.Track) == trackKey && Normalize(x.Car) == carKey);
     }
     private static List<LapRecord> RepresentativeLaps(IEnumerable<LapRecord> source)
     {

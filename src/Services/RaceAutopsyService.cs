@@ -154,19 +154,19 @@ public static class RaceAutopsyService
 
     private static bool HasValidTrace(LapRecord lap)
     {
-        var t = lap.Telemetry;
-        if (t is null || t.Count < 20 || t.Any(x => !x.HasLapDistPct || !double.IsFinite(x.LapDistPct) || x.LapDistPct is < 0 or > 1 || !double.IsFinite(x.LapTime) || x.LapTime < 0)) return false;
+        var samples = lap.Telemetry;
+        if (samples is null || samples.Count < 20 || samples.Any(x => !x.HasLapDistPct || !double.IsFinite(x.LapDistPct) || x.LapDistPct is < 0 or > 1 || !double.IsFinite(x.LapTime) || x.LapTime < 0)) return false;
         // The trace must start within the first 3.5% and end past 96.5% of the lap, so the bands
         // at each end are covered.
-        if (t[0].LapDistPct > .035 || t[^1].LapDistPct < .965) return false;
+        if (samples[0].LapDistPct > .035 || samples[^1].LapDistPct < .965) return false;
         // Distance and time must both strictly increase, and no gap may exceed 20% of the lap.
         // This keeps the interpolation in GetSections between close, ordered samples and its
         // divisor non-zero.
-        for (int i = 1; i < t.Count; i++)
-            if (t[i].LapDistPct <= t[i - 1].LapDistPct || t[i].LapDistPct - t[i - 1].LapDistPct > .2 || t[i].LapTime <= t[i - 1].LapTime) return false;
+        for (int i = 1; i < samples.Count; i++)
+            if (samples[i].LapDistPct <= samples[i - 1].LapDistPct || samples[i].LapDistPct - samples[i - 1].LapDistPct > .2 || samples[i].LapTime <= samples[i - 1].LapTime) return false;
         // The last sample's time must sit within the larger of 2 s or 5% of the recorded lap time.
         // For a 90 s lap that is 4.5 s.
-        return Math.Abs(lap.LapTime - t[^1].LapTime) <= Math.Max(2, lap.LapTime * .05);
+        return Math.Abs(lap.LapTime - samples[^1].LapTime) <= Math.Max(2, lap.LapTime * .05);
     }
 
     private static double[]? GetSections(LapRecord lap, int count)
@@ -211,8 +211,8 @@ public static class RaceAutopsyService
 
     private static double Median(IEnumerable<double> values)
     {
-        var a = values.OrderBy(x => x).ToArray(); if (a.Length == 0) return 0;
-        return a.Length % 2 == 1 ? a[a.Length / 2] : (a[a.Length / 2 - 1] + a[a.Length / 2]) / 2.0;
+        var sorted = values.OrderBy(x => x).ToArray(); if (sorted.Length == 0) return 0;
+        return sorted.Length % 2 == 1 ? sorted[sorted.Length / 2] : (sorted[sorted.Length / 2 - 1] + sorted[sorted.Length / 2]) / 2.0;
     }
 
     private sealed record Trace(LapRecord Lap, double[]? Sections);
