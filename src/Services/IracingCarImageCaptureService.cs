@@ -78,7 +78,7 @@ public sealed class IracingCarImageCaptureService
             if (png.Length < 256 || !png.AsSpan(0, 8).SequenceEqual(PngHeader)) return (null, "iRacing renderer responded, but did not supply a usable PNG. Try its 3D car viewer screenshot instead.");
             // Success without a paint still returns the image, but the reason warns it is not a
             // confirmed custom livery.
-            if (paint is null) return (png, "Captured iRacing's 3D car design (NOT a confirmed Trading Paints/custom livery). No matching local custom TGA was found. If you use Trading Paints, open its Downloader, enable 'Update my own paints' and 'Keep my paints synced from website', then allow it to sync and retry. For custom-number paints, enable 'Hide car numbers' in iRacing graphics settings.");
+            if (paint is null) return (png, "Captured iRacing's 3D car design (NOT a confirmed Trading Paints/custom livery). " + MissingPaintHelp);
             return (png, "Captured iRacing's 3D car with your local " + paint.Type + " paint (" + Path.GetFileName(paint.Path) + ").");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
