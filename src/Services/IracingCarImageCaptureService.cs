@@ -56,7 +56,7 @@ public sealed class IracingCarImageCaptureService
             // Headers only are awaited so the body can be size-checked while streaming instead of
             // buffered whole.
             using var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-            if (response.StatusCode != System.Net.HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
                 return (null, $"iRacing car renderer returned HTTP {(int)response.StatusCode}. " + (paint is null ? MissingPaintHelp : $"The local {paint.Type} paint was found, but the 3D renderer did not accept the request."));
             // A declared length is rejected early, but the loop below still enforces the cap when
             // the length is absent or untrue.
@@ -118,7 +118,7 @@ public sealed class IracingCarImageCaptureService
         if (session.IracingTeamId > 0) files.AddRange(prefixes.Select(p => ($"{p}_team_{session.IracingTeamId}.tga", "team")));
         files.AddRange(prefixes.Select(p => ($"{p}_{session.IracingCustomerId}.tga", "personal")));
         // Reject placeholders and half-written TGA files.
-        IracingCarImageCaptureService.PaintSelection? Pick(string dir)
+        PaintSelection? Pick(string dir)
         {
             if (!Directory.Exists(dir)) return null;
             foreach (var file in files)
@@ -145,7 +145,7 @@ public sealed class IracingCarImageCaptureService
 
         // Directories are tried in order exact, spaced, underscored; the first one yielding a file
         // wins.
-        return dirs.Distinct(StringComparer.OrdinalIgnoreCase).Select(Pick).OfType<IracingCarImageCaptureService.PaintSelection>().FirstOrDefault();
+        return dirs.Distinct(StringComparer.OrdinalIgnoreCase).Select(Pick).OfType<PaintSelection>().FirstOrDefault();
     }
 
     private static bool IsHideCarNumbersEnabled(string docs)
