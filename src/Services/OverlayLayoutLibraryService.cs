@@ -67,13 +67,13 @@ public sealed class OverlayLayoutLibraryService
     {
         // Keeps only ASCII letters, digits, space, underscore and hyphen, which strips path
         // separators and dots before the name is joined to the folder; null becomes "Layout".
-        var s = Regex.Replace((name ?? "Layout").Trim(), @"[^A-Za-z0-9 _-]", "");
-        s = Regex.Replace(s, @"\s+", " ").Trim();
+        var cleaned = Regex.Replace((name ?? "Layout").Trim(), @"[^A-Za-z0-9 _-]", "");
+        cleaned = Regex.Replace(cleaned, @"\s+", " ").Trim();
         // A name made only of disallowed characters, such as "///", falls back to "Layout" instead
         // of producing a bare ".json" file.
-        if (string.IsNullOrWhiteSpace(s)) s = "Layout";
+        if (string.IsNullOrWhiteSpace(cleaned)) cleaned = "Layout";
         // Caps the file name at 48 characters, so two names sharing the same first 48 allowed
         // characters map to one file and the later save overwrites the earlier one.
-        return s.Length <= 48 ? s : s[..48];
+        return cleaned.Length <= 48 ? cleaned : cleaned[..48];
     }
 }
