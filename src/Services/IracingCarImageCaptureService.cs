@@ -56,7 +56,7 @@ public sealed class IracingCarImageCaptureService
             // Headers only are awaited so the body can be size-checked while streaming instead of
             // buffered whole.
             using var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-            if (response.StatusCode != System.Net.HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
                 return (null, $"iRacing car renderer returned HTTP {(int)response.StatusCode}. " + (paint is null ? MissingPaintHelp : $"The local {paint.Type} paint was found, but the 3D renderer did not accept the request."));
             // A declared length is rejected early, but the loop below still enforces the cap when
             // the length is absent or untrue.
@@ -78,7 +78,7 @@ public sealed class IracingCarImageCaptureService
             if (png.Length < 256 || !png.AsSpan(0, 8).SequenceEqual(PngHeader)) return (null, "iRacing renderer responded, but did not supply a usable PNG. Try its 3D car viewer screenshot instead.");
             // Success without a paint still returns the image, but the reason warns it is not a
             // confirmed custom livery.
-            if (paint is null) return (png, "Captured iRacing's 3D car design (NOT a confirmed Trading Paints/custom livery). No matching local custom TGA was found. If you use Trading Paints, open its Downloader, enable 'Update my own paints' and 'Keep my paints synced from website', then allow it to sync and retry. For custom-number paints, enable 'Hide car numbers' in iRacing graphics settings.");
+            if (paint is null) return (png, "Captured iRacing's 3D car design (NOT a confirmed Trading Paints/custom livery). " + MissingPaintHelp);
             return (png, "Captured iRacing's 3D car with your local " + paint.Type + " paint (" + Path.GetFileName(paint.Path) + ").");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
@@ -118,7 +118,7 @@ public sealed class IracingCarImageCaptureService
         if (session.IracingTeamId > 0) files.AddRange(prefixes.Select(p => ($"{p}_team_{session.IracingTeamId}.tga", "team")));
         files.AddRange(prefixes.Select(p => ($"{p}_{session.IracingCustomerId}.tga", "personal")));
         // Reject placeholders and half-written TGA files.
-        IracingCarImageCaptureService.PaintSelection? Pick(string dir)
+        PaintSelection? Pick(string dir)
         {
             if (!Directory.Exists(dir)) return null;
             foreach (var file in files)
@@ -145,7 +145,7 @@ public sealed class IracingCarImageCaptureService
 
         // Directories are tried in order exact, spaced, underscored; the first one yielding a file
         // wins.
-        return dirs.Distinct(StringComparer.OrdinalIgnoreCase).Select(Pick).OfType<IracingCarImageCaptureService.PaintSelection>().FirstOrDefault();
+        return dirs.Distinct(StringComparer.OrdinalIgnoreCase).Select(Pick).OfType<PaintSelection>().FirstOrDefault();
     }
 
     private static bool IsHideCarNumbersEnabled(string docs)
