@@ -31,7 +31,7 @@ public sealed class DiscordLiveSessionService : IDisposable
         _http = SecurityPolicy.CreateCloudHttpClient("https://cloud-service.example", "SelreFen/0.17.6.2", TimeSpan.FromSeconds(15));
         // The device token is read once at construction, so this client keeps whatever value
         // DeviceToken held at that moment.
-        _http.DefaultRequestHeaders.TryAddWithoutValidation("X-Alvinia-Device-Token", _discord.DeviceToken);
+        _http.DefaultRequestHeaders.TryAddWithoutValidation(DeviceIdentityService.DeviceTokenHeader, _discord.DeviceToken);
         _telemetry.SnapshotReceived += OnSnapshot;
         _telemetry.StatusChanged += OnTelemetryStatusChanged;
     }

@@ -29,7 +29,7 @@ public sealed class DiscordResultService : IDisposable
         _recorder = recorder;
         _appSettings = appSettings;
         _http = SecurityPolicy.CreateCloudHttpClient("https://cloud-service.example", "SelreFen/0.17.6.2", TimeSpan.FromSeconds(20));
-        _http.DefaultRequestHeaders.TryAddWithoutValidation("X-Alvinia-Device-Token", _discord.DeviceToken);
+        _http.DefaultRequestHeaders.TryAddWithoutValidation(DeviceIdentityService.DeviceTokenHeader, _discord.DeviceToken);
         _recorder.SessionSaved += OnSessionSaved;
     }
 
